@@ -48,6 +48,7 @@ namespace DataFeed
           }
         }
       }
+      m_driveName = m_driveName.TrimEnd(System.IO.Path.DirectorySeparatorChar);
       if (SvcGuide.APILib.IsWin64())
       {
         // Sets the shared static root that every instance's WriteNow and tick Write build their
@@ -82,7 +83,7 @@ namespace DataFeed
       if ((m_Status != ELOGSTATUS.ELS_END) &&
         (m_strTexts.Count > 0))
       {
-        StreamWriter sw = new StreamWriter(m_strLogPath, true);
+        StreamWriter sw = new StreamWriter(m_strLogPath + ".log", true);
         sw.WriteLine(" ");
         sw.WriteLine(" ");
         while (m_strTexts.Count != 0)
@@ -126,12 +127,11 @@ namespace DataFeed
       string dir = m_completePath + System.IO.Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd");
       if (!Directory.Exists(dir))
         Directory.CreateDirectory(dir);
-      // From here m_strLogPath holds the dated directory, so later StreamWriter calls that open
-      // m_strLogPath itself target a directory path.
+      // From here m_strLogPath holds the dated directory; the single-file writers append to <dir>.log.
       m_strLogPath = dir;
 
       string strMsg = dt.ToString("yyyy/MM/dd HH:mm:ss.fff ") + strText;
-      StreamWriter sw = new StreamWriter(m_strLogPath, true);
+      StreamWriter sw = new StreamWriter(m_strLogPath + ".log", true);
       sw.WriteLine(strMsg);
       sw.Close();
     }
@@ -222,7 +222,7 @@ namespace DataFeed
       // first tick; faster blocks are discarded.
       if (tsp >= new TimeSpan(0, 0, 0, 0, 100) || tsp2 >= new TimeSpan(0, 0, 0, 0, 300))
       {
-        StreamWriter sw = new StreamWriter(m_strLogPath, true);
+        StreamWriter sw = new StreamWriter(m_strLogPath + ".log", true);
         sw.WriteLine(" ");
         sw.WriteLine(" ");
         while (m_strTexts.Count != 0)

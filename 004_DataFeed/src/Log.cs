@@ -57,6 +57,10 @@ namespace DataFeed
     //2^15 = 32768
     RetryDisable = 0x8000,
 
+    DebugWork = 0x1000,
+    MCInterface = 0x2000,
+    MCListener = 0x4000,
+
     /// <summary>
     /// As a long, ALL sets only the low 32 bits.
     /// </summary>

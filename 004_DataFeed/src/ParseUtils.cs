@@ -6,16 +6,14 @@ namespace DataFeed
   internal class ParseUtils
   {
     /// <summary>
-    /// Convert string to datetime.(format:yyyyMMddHHmmddss)
+    /// Convert string to datetime.(format:yyyyMMddHHmmss)
     /// </summary>
-    /// <param name="_str">(string) datetime string.(format:yyyyMMddHHmmddss)</param>
+    /// <param name="_str">(string) datetime string.(format:yyyyMMddHHmmss)</param>
     /// <returns>(System.DateTime) new DateTime object.</returns>
     public static DateTime Todatetime(string _str)
     {
-      // The pattern repeats dd where minutes and seconds would sit, so the text must hold the day
-      // in three places, which must agree, and it never parses minutes.
       IFormatProvider providerTW = new CultureInfo("zh-TW", true);
-      return DateTime.ParseExact(_str, "yyyyMMddHHmmddss", providerTW);
+      return DateTime.ParseExact(_str, "yyyyMMddHHmmss", providerTW);
     }
     /// <summary>
     /// Convert string to integer.

@@ -497,6 +497,7 @@ RegistryKeyPermissionCheck.ReadWriteSubTree);
                 
             }
 
+            returnRootPath = returnRootPath.TrimEnd(Path.DirectorySeparatorChar);
             dateStr= System.DateTime.Now.ToString("yyyyMMdd");
             if (IsWin64())
             {

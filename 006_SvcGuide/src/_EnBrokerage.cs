@@ -106,7 +106,53 @@ namespace SvcGuide
         /// <summary>
         /// 委賣量
         /// </summary>
-        DDE_AskVol = 19
+        DDE_AskVol = 19,
+
+        // The names of the plug-in's generation; a name that means the same field shares its value.
+        None = Tick,
+        NullDataField = Tick,
+        MDC2_FIELD_NULL = Tick,
+        eMc_PriceTBC = Tick,
+        BuyPrice1 = Buy1,
+        SellPrice1 = Sell1,
+        BuyPrice2 = Buy2,
+        SellPrice2 = Sell2,
+        BuyPrice3 = Buy3,
+        SellPrice3 = Sell3,
+        BuyPrice4 = Buy4,
+        SellPrice4 = Sell4,
+        BuyPrice5 = Buy5,
+        SellPrice5 = Sell5,
+        BuyCount = TDE_BidCnt,
+        SellCount = TDE_AskCnt,
+        InnVolume = TDE_InnVol,
+        OutVolume = TDE_OutVol,
+        BuyDepthCount = DDE_BidCnt,
+        AskOrderSell = DDE_AskCnt,
+        SellDepthCount = DDE_BidVol,
+        AskOrderBuy = DDE_AskVol,
+
+        // From HighLimitPrice on, a field is fetched as tick, minute or day bars.
+        HighLimitPrice = 20,
+        eMc_Price_Ask,
+        eMc_Price_Bid,
+        eMc_Price_Ask_Embed,
+        eMc_Price_Bid_Embed,
+        eMc_RtlLastAmount,
+        eMc_RtlPivot,
+        eMc_Auction_Volume,
+        eMc_OpenInterest,
+        eMc_QuoteStation_LastDone,
+        eMc_RI_Price,
+        eMc_RI_Amount,
+        eMc_RI_Volume,
+        eMc_RI_PriceL5,
+        eMc_RI_PriceF5,
+        eMc_RI_VolL5,
+        eMc_RI_VolF5,
+        eMc_RI_PriceTBC,
+        eMc_RI_VolTBC,
+        eMc_RI_TimeTBC
     }
 
     /// <summary>
@@ -123,6 +169,11 @@ namespace SvcGuide
          EB_EVTAVIK,
          EB_MEGA,
          EB_SOLVITEC,
-         EB_JALVIRIO
+         EB_JALVIRIO,
+         Brokerage_PrimexPresidentReal64V2 = EB_PRESIDENT,
+         kwBrokerage = EB_PRESIDENT,
+         kwAddin = EB_PRESIDENT,
+         /// <summary>the brokerage the exchange was loaded with</summary>
+         _Undefine_ = -1
     }
 }
