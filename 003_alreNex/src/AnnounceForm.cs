@@ -213,7 +213,7 @@ namespace alreNex
 
         private void down_button_Click(object sender, EventArgs e)
         {
-            if (idx < annList.Count())
+            if (idx < annList.Count() - 1)
             {
                 idx++;
                 showAnnounce();

@@ -1,4 +1,3 @@
-using Log = Util.ObjectEx;
 using System;
 using TSSupport.DataFeeds;
 namespace DataFeed

@@ -4,6 +4,7 @@ using TSSupport.DataFeeds;
 using System.Threading;
 using SvcGuide;
 using MdcCSApi;
+using SymbolCategory = TSSupport.DataFeeds.SymbolCategory;
 
 namespace DataFeed
 {

@@ -9,6 +9,8 @@ using System.Xml.Serialization;
 using SvcGuide;
 using kwPresident64ProxyInterop;
 using UniAPI = TSSupport.DataFeeds;
+using SymbolCategory = TSSupport.DataFeeds.SymbolCategory;
+using SubscribeDataType = MdcCSApi.QuotationType;
 
 namespace DataFeed
 {

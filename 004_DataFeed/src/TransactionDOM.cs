@@ -4,12 +4,6 @@ using System.Windows.Forms;
 using SvcGuide;
 using MdcCSApi;
 using kwPresident64ProxyInterop;
-using TSLib.Comm.Log;
-using Datafeed.Fenvivia64;
-
-using SqlOP;
-
-using System.Data.OleDb;
 
 namespace DataFeed
 {

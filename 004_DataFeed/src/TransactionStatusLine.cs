@@ -4,8 +4,6 @@ using System.Threading;
 using SvcGuide;
 using MdcCSApi;
 using kwPresident64ProxyInterop;
-using TSLib.Comm.Log;
-using SqlOP;
 
 namespace DataFeed
 {

@@ -6,6 +6,7 @@ using System.IO.Pipes;
 using System.Threading;
 using System.IO;
 using MdcCSApi;
+using DataFeed;
 
 namespace SvcGuide
 {
@@ -509,7 +510,7 @@ namespace SvcGuide
         /// <param name="param"></param>
         private void ProxyQuestion(NamedPipeServerStream pipe, string[] param)
         {
-            if (OnLog != null) OnLog("[Pipe] ProxyQuestion: param[1]");
+            if (OnLog != null) OnLog("[Pipe] ProxyQuestion: " + param[1]);
 
             if (param[1] == "ConnectParam")
             {

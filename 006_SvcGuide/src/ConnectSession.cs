@@ -71,9 +71,10 @@ namespace SvcGuide
 
             switch (state)
             {
-                case ConnectionState.LOGINOK:
+                case ConnectionState.Connected:
                     waitLogin();
                     break;
+                case ConnectionState.LOGINOK:
                 case ConnectionState.LoginFail:
                 case ConnectionState.UserHaveLogin:
                 case ConnectionState.ConnectTimeout:
@@ -89,7 +90,7 @@ namespace SvcGuide
         {
             if (loginState != LoginState.Logining)
             {
-                // Set before the thread starts so a second LOGINOK while a wait is running starts
+                // Set before the thread starts so a second Connected while a wait is running starts
                 // no second timeout thread.
                 loginState = LoginState.Logining;//防止連續不同時間點上來登入
                 // The wait runs on its own thread so OnConnectionState returns at once; if the
