@@ -1,43 +1,46 @@
+using System;
 using System.Windows.Forms;
 using DataFeed;
+using kwPresident64ProxyInterop;
 using SvcGuide;
 using Xunit;
 
-/// <summary>Job 13: the properties dialog, run as TelveTo.ShowProperties runs it (under Xvfb).</summary>
+/// <summary>Job 13: the properties dialog, opened by TelveTo.ShowProperties as the platform calls it (under Xvfb).</summary>
 [Collection("Forms")]
 public class SettingsFormTests
 {
-    static Settings Run(ConnectionParams p, string arkIP, string button)
+    /// <summary>Opens the plug-in's properties, types the server address and presses the button.</summary>
+    static void ShowProperties(string arkIP, string button)
     {
-        Settings dlg = new Settings(p, EnBrokerage.kwBrokerage);
-        dlg.Shown += delegate
+        EventHandler idle = null;
+        idle = delegate
         {
+            Settings dlg = null;
+            foreach (Form f in Application.OpenForms)
+                dlg = f as Settings ?? dlg;
+            if (dlg == null || !dlg.Visible)
+                return;
+            Application.Idle -= idle;
             dlg.Controls.Find("arkIP_textBox", true)[0].Text = arkIP;
             ((Button)dlg.Controls.Find(button, true)[0]).PerformClick();
         };
-        dlg.ShowDialog();
-        return dlg;
+        Application.Idle += idle;
+        ((ItsSupplier)new TelveTo()).ShowProperties(1);
     }
 
     [Fact]
-    public void OkSavesTheEditedCopyCancelKeepsTheOld()
+    public void OkSavesTheEditedSettingsCancelKeepsThem()
     {
         System.IO.Directory.CreateDirectory(APILib.GetAppDataPath(EnBrokerage.kwAddin));
-        ConnectionParams p = ConnectionParams.LoadFromStorage(EnBrokerage.kwAddin);
-        string old = p.ArkIP;
+        ConnectionParams old = ConnectionParams.LoadFromStorage(EnBrokerage.kwAddin);
 
-        Settings dlg = Run(p, "cancelled.localhost:21490", "cancel_button");
-        Assert.Equal(DialogResult.Cancel, dlg.DialogResult);
-        Assert.Same(p, dlg.Params);
-        Assert.Equal(old, p.ArkIP);
+        ShowProperties("cancelled.localhost:21490", "cancel_button");
+        Assert.Equal(old.ArkIP, ConnectionParams.LoadFromStorage(EnBrokerage.kwAddin).ArkIP);
 
-        dlg = Run(p, "localhost:21491", "ok_button");
-        Assert.Equal(DialogResult.OK, dlg.DialogResult);
-        Assert.Equal("localhost:21491", dlg.Params.ArkIP);
-        Assert.Equal(p.Refresh, dlg.Params.Refresh);
-        Assert.Equal(old, p.ArkIP);
-        ConnectionParams.SaveToStorage(dlg.Params, EnBrokerage.kwAddin);
-        Assert.Equal("localhost:21491", ConnectionParams.LoadFromStorage(EnBrokerage.kwAddin).ArkIP);
-        ConnectionParams.SaveToStorage(p, EnBrokerage.kwAddin);
+        ShowProperties("localhost:21491", "ok_button");
+        ConnectionParams saved = ConnectionParams.LoadFromStorage(EnBrokerage.kwAddin);
+        Assert.Equal("localhost:21491", saved.ArkIP);
+        Assert.Equal(old.Refresh, saved.Refresh);
+        ConnectionParams.SaveToStorage(old, EnBrokerage.kwAddin);
     }
 }
