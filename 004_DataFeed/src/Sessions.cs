@@ -13,8 +13,8 @@ namespace DataFeed
     /// </summary>
     public class Sessions
     {
-        /// <summary>Round the clock, every day of the week.</summary>
-        public const string Week24h7d = "0 0000 6 2400";
+        /// <summary>Round the clock, every day of the week; one session a day, so that day bars stay days.</summary>
+        public const string Week24h7d = "0 0000 0 2359;1 0000 1 2359;2 0000 2 2359;3 0000 3 2359;4 0000 4 2359;5 0000 5 2359;6 0000 6 2359";
 
         const int WeekMinutes = 7 * 24 * 60;
 

@@ -550,7 +550,7 @@ namespace DataFeed
             // fires sec seconds before Start. Otherwise it targets sec seconds before the next
             // open after Finish, or exactly that open when GetNextOpenTime returns Finish itself,
             // or just sec from now when that moment has already passed.
-            if (dtNow.AddSeconds(-sec) > currentLoc)
+            if (dtNow > currentLoc.AddSeconds(sec))
             {
                 dtNow = Parameter.Start;
                 dt = dtNow.AddSeconds(-sec) - currentLoc;

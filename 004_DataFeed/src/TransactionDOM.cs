@@ -267,7 +267,7 @@ namespace DataFeed
 
             if (Condition.UseVirtual == msymb.MdcCondition)
             {
-                if (sub_proxy_.Symbol.MdcName != msymb.MdcName)
+                if (sub_proxy_ != null && sub_proxy_.Symbol.MdcName != msymb.MdcName)
                 {
                     if (sub_proxy_ != null)
                     {

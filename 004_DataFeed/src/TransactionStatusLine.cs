@@ -283,10 +283,10 @@ namespace DataFeed
         {
             MiddSymbol msymb = TryGetMdcInfo(true, true, TSSupport.DataFeeds.RequestMode.eRM_RealTime);
 
-            Log.Write(LogFlag.DebugWork, string.Format("TranStatusLine sub_proxy_.Symbol.MdcName={0} Symb.MdcName={1}", sub_proxy_.Symbol.MdcName, msymb.MdcName));
+            Log.Write(LogFlag.DebugWork, string.Format("TranStatusLine sub_proxy_.Symbol.MdcName={0} Symb.MdcName={1}", sub_proxy_?.Symbol.MdcName, msymb.MdcName));
             if (Condition.UseVirtual == msymb.MdcCondition)
             {
-                if (sub_proxy_.Symbol.MdcName != msymb.MdcName)
+                if (sub_proxy_ != null && sub_proxy_.Symbol.MdcName != msymb.MdcName)
                 {
                     if (sub_proxy_ != null)
                     {

@@ -276,6 +276,16 @@ static void unsubscribe(conn *c, const char *exch, const char *comm, int mask)
         }
 }
 
+/* The contract a continuous code stands for; an ordinary contract stands for itself; NULL for neither. */
+static const char *find_code(data *d, const char *exch, const char *comm)
+{
+    for (int i = 0; i < d->nconts; i++)
+        if (!strcmp(d->conts[i].exch, exch) && !strcmp(d->conts[i].comm, comm)) return d->conts[i].code;
+    for (int i = 0; i < d->nrecs; i++)
+        if (same(&d->recs[i], exch, comm)) return d->recs[i].comm;
+    return NULL;
+}
+
 /* ---- history: ticks, bars aggregated from the ticks, depth records over the asked range ---- */
 static int next_date(int ymd)
 {
@@ -286,15 +296,16 @@ static int next_date(int ymd)
     return (tm.tm_year + 1900) * 10000 + (tm.tm_mon + 1) * 100 + tm.tm_mday;
 }
 
-/* The bar a trade belongs to, stamped with the bar's end: End puts 09:15:00 in 09:16, EndStrict in 09:15. */
+/* The bar a trade belongs to. End (DM_TW) bars carry their start, which the plug-in docks to the end:
+   09:15:00-09:15:59 in 09:15; EndStrict (DM_US) bars carry their end: 09:15:00 in 09:15, 09:15:30 in 09:16. */
 static mtime bar_time(mtime t, int type, int dock_mode, int minutes)
 {
     mtime b = { t.date, 0 };
     if (type == DT_DAY) return b;
     int width = (minutes > 0 ? minutes : 1) * 60;
     int secs = t.time / 10000000 * 3600 + t.time / 100000 % 100 * 60 + t.time / 1000 % 100;
-    int end = (secs / width + 1) * width;
-    if (dock_mode == 1 && secs % width == 0 && t.time % 1000 == 0) end = secs;
+    int end = secs / width * width;
+    if (dock_mode == 1 && secs % width) end += width;
     if (end >= 86400) { b.date = next_date(b.date); end -= 86400; }
     b.time = (end / 3600 * 10000 + end / 60 % 60 * 100) * 1000;
     return b;
@@ -305,6 +316,8 @@ static void history(conn *c, mrequest *req)
     mhistory h = { 0 };
     char exch[17], comm[33];
     cpy(exch, req->exchange, sizeof exch); cpy(comm, req->commodity, sizeof comm);
+    const char *code = find_code(&c->d, exch, comm);     /* a continuous code: its contract's history */
+    if (code) cpy(comm, code, sizeof comm);
     int type = req->data_type, known = 0, n = 0;
     int64_t from = key(req->start), to = key(req->end);
     if (type == DT_DAY) { from = (int64_t)req->start.date * 1000000000LL; to = (int64_t)req->end.date * 1000000000LL + 999999999; }
@@ -370,13 +383,6 @@ static void commodities(conn *c, uint32_t rid, const char *exch, const char *roo
     }
     if (c->l->commodity_response) c->l->commodity_response(c->handle, rid, &resp);
     free(resp.roots);
-}
-
-static const char *find_code(data *d, const char *exch, const char *comm)
-{
-    for (int i = 0; i < d->nconts; i++)
-        if (!strcmp(d->conts[i].exch, exch) && !strcmp(d->conts[i].comm, comm)) return d->conts[i].code;
-    return NULL;
 }
 
 static void login(conn *c, const char *domain, const char *id)

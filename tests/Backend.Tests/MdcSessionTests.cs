@@ -132,7 +132,7 @@ T|TAIFEX|TXFL6|20261211090001|105|7
         {
             DateTime day = new DateTime(2026, 12, 11);
             var tw = History(DataType.eMdcDataTypeMinKBar, DockMode.DM_TW, day, day.AddDays(1)).Datas.Cast<Mdcs_Candlestick>().ToList();
-            Assert.Equal(new[] { "08:46 101 103 101 103 5 2", "08:47 102 102 99 99 9 0" },
+            Assert.Equal(new[] { "08:45 101 103 101 103 5 2", "08:46 102 102 99 99 9 0" },
                 tw.Select(b => $"{b.DateTime:HH:mm} {b.OpenPrice} {b.HighestPrice} {b.LowestPrice} {b.ClosePrice} {b.TotalVolume} {b.UpTicks}"));
             s.RequestHistory(new RequestArgument { Exchange = "TAIFEX", Commodity = "TXFL6", DataType = DataType.eMdcDataTypeMinKBar, DockMode = DockMode.DM_US, DockValue = 1, Start = day, End = day.AddDays(1) });
             var us = s.Next<HistoryResponse>().Datas.Cast<Mdcs_Candlestick>();

@@ -17,7 +17,7 @@ using Xunit;
 /// messages), with the shipped data files installed and signed in to the native stand-in on stubs/mdcapi/sample.txt.
 /// </summary>
 [Collection("Forms")]
-public class TelveToTests
+public partial class TelveToTests
 {
     class Listener : ItsSupplierListener, ItsSupplierListener2, ItsStatusLineListener, ItsSymbolListSupplierListener,
         ItsDOMListener, ILogWriter
@@ -25,11 +25,13 @@ public class TelveToTests
         public readonly List<string> Log = new List<string>();
         public readonly List<object> Got = new List<object>();
         public int StatusLines, DOMs;
+        public object[,] Line;
+        public SDOMRow[] Rows;
 
         public void Status(int Id, int Mode, int Date, int Time, int Status) { }
         public void OnEvent(int Id, tagSupplierEvent Event, object Data) { }
-        public void StatusLine(int Id, object Data) { Interlocked.Increment(ref StatusLines); }
-        public void UpdateDOM(int Id, SDOMRow[] Rows) { Interlocked.Increment(ref DOMs); }
+        public void StatusLine(int Id, object Data) { Line = (object[,])Data; Interlocked.Increment(ref StatusLines); }
+        public void UpdateDOM(int Id, SDOMRow[] Rows) { this.Rows = Rows; Interlocked.Increment(ref DOMs); }
         public void DataChanged(int Id, object Data) { lock (Got) Got.Add(SymbolInfoPack.Bytes2SymbolInfos((byte[])Data)); }
         public void StatusChanged(int Id, int Code, object Data) { lock (Got) Got.Add(Code + " " + Data); }
         public void Initialize(string Category, string Id) { }

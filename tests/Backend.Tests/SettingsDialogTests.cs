@@ -6,8 +6,7 @@ using SvcGuide;
 using Xunit;
 
 /// <summary>Job 13: the properties dialog, opened by TelveTo.ShowProperties as the platform calls it (under Xvfb).</summary>
-[Collection("Forms")]
-public class SettingsFormTests
+public partial class TelveToTests
 {
     /// <summary>Opens the plug-in's properties, types the server address and presses the button.</summary>
     static void ShowProperties(string arkIP, string button)
@@ -25,7 +24,7 @@ public class SettingsFormTests
             ((Button)dlg.Controls.Find(button, true)[0]).PerformClick();
         };
         Application.Idle += idle;
-        ((ItsSupplier)new TelveTo()).ShowProperties(1);
+        ((ItsSupplier)Feed).ShowProperties(1);
     }
 
     [Fact]
