@@ -58,7 +58,15 @@ namespace SvcGuide
                     pipe = new NamedPipeServerStream(pipeName_, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                         PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     lock (pipes_)
+                    {
+                        // DisconnectAll may have run while the pipe was being made.
+                        if (!listening_)
+                        {
+                            pipe.Dispose();
+                            return;
+                        }
                         waiting_ = pipe;
+                    }
                     pipe.WaitForConnection();
                     lock (pipes_)
                     {
