@@ -288,7 +288,7 @@ namespace SvcGuide
 
         /// <summary>
         /// Null when the exchange has no signed-in session or the server refuses. The server is asked
-        /// once per symbol and type; later subscribers share the symbol's CommodityItem.
+        /// when the type adds flags the symbol's subscribers don't hold; they share its CommodityItem.
         /// </summary>
         public SubscribeProxy Subscribe(MiddSymbol symb, QuotationType TypeFlag, SubscribeProxy.ChangeEvent eventChange)
         {
@@ -298,7 +298,7 @@ namespace SvcGuide
                 return null;
 
             SubscribeProxy proxy;
-            bool subscribed;
+            QuotationType asked = QuotationType.None;
             lock (items_)
             {
                 CommodityItem item;
@@ -308,13 +308,13 @@ namespace SvcGuide
                     item = new CommodityItem();
                     items_.Add(key, item);
                 }
-                subscribed = item.Proxys.Exists(p => p.TypeFlag == TypeFlag);
+                item.Proxys.ForEach(p => asked |= p.TypeFlag);
                 proxy = new SubscribeProxy(this, ses, exch, symb, item, TypeFlag);
                 if (eventChange != null)
                     proxy.Change += eventChange;
                 item.Proxys.Add(proxy);
             }
-            if (!subscribed)
+            if ((TypeFlag & ~asked) != 0)
             {
                 Result r = ses.Subscribe(symb.MdcExch, symb.MdcName, TypeFlag);
                 if (r != Result.OK)
@@ -328,27 +328,27 @@ namespace SvcGuide
         }
 
         /// <summary>
-        /// The server is told when the last subscriber of the symbol and type leaves; a second call is
-        /// ignored.
+        /// The server is told to drop the flags no remaining subscriber of the symbol holds; a second
+        /// call is ignored.
         /// </summary>
         public void UnSubscribe(SubscribeProxy proxy)
         {
             if (proxy == null)
                 return;
-            bool last;
+            QuotationType kept = QuotationType.None;
             lock (items_)
             {
                 CommodityItem item = proxy.CommodityItem;
                 if (!item.Proxys.Remove(proxy))
                     return;
-                last = !item.Proxys.Exists(p => p.TypeFlag == proxy.TypeFlag);
+                item.Proxys.ForEach(p => kept |= p.TypeFlag);
                 string key = proxy.Symbol.MdcExch + "|" + proxy.Symbol.MdcName;
                 CommodityItem cur;
                 if (item.Proxys.Count == 0 && items_.TryGetValue(key, out cur) && cur == item)
                     items_.Remove(key);
             }
-            if (last)
-                proxy.Session.UnSubscribe(proxy.Symbol.MdcExch, proxy.Symbol.MdcName, proxy.TypeFlag);
+            if ((proxy.TypeFlag & ~kept) != 0)
+                proxy.Session.UnSubscribe(proxy.Symbol.MdcExch, proxy.Symbol.MdcName, proxy.TypeFlag & ~kept);
         }
 
         /// <summary>

@@ -91,4 +91,49 @@ public class PipeServerTests
             g.Stop();
         }
     }
+
+    /// <summary>
+    /// The plug-in's type (Basic|Deal|Depth) and the pipe's (Basic|Deal) on one commodity: when either
+    /// leaves, the other still gets the live trades.
+    /// </summary>
+    [Fact]
+    public void OneTypeLeavingKeepsTheOthersQuotes()
+    {
+        string file = System.IO.Path.GetTempFileName();
+        StringBuilder data = new StringBuilder("DELAY|50\nT|TAIFEX|TXFL6|20261211084500|100|1\nLIVE\n");
+        for (int i = 1; i <= 200; i++)
+            data.AppendFormat("T|TAIFEX|TXFL6|20261211{0:D2}{1:D2}00|{2}|1\n", 9 + i / 60, i % 60, 100 + i);
+        System.IO.File.WriteAllText(file, data.ToString());
+        Environment.SetEnvironmentVariable("MDC_DATA_FILE", file);
+        Guide g = new Guide();
+        g.Params.Account = "pipetest";
+        g.Start(true, true);
+        try
+        {
+            Assert.True(g.SessionReady("TAIFEX"));
+            double[] last = new double[2];
+            SubscribeProxy.ChangeEvent On(int n) => (sender, q, state) => { if (state == MdcCSApi.QuotationState.QS_UPDATE) last[n] = q.Deal.LastPrice; };
+            Action<int> live = n =>
+            {
+                Thread.Sleep(300);
+                double before = last[n];
+                for (int i = 0; i < 40 && last[n] == before; i++)
+                    Thread.Sleep(50);
+                Assert.NotEqual(before, last[n]);
+            };
+            SubscribeProxy plugin = g.Subscribe("TAIFEX", "TXFZ26", MdcCSApi.QuotationType.QuotationType_Total, On(0));
+            SubscribeProxy pipe = g.Subscribe("TAIFEX", "TXFZ26", MdcCSApi.QuotationType.A_QUOT_TYPE_TICK, On(1));
+            live(1);
+            pipe.Dispose();
+            live(0);
+            pipe = g.Subscribe("TAIFEX", "TXFZ26", MdcCSApi.QuotationType.A_QUOT_TYPE_TICK, On(1));
+            plugin.Dispose();
+            live(1);
+        }
+        finally
+        {
+            g.Stop();
+            System.IO.File.Delete(file);
+        }
+    }
 }
