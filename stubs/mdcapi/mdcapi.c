@@ -80,7 +80,7 @@ typedef struct {
     mannounce *logins; int nlogins; long delay_ms;
 } data;
 
-typedef struct sub { char exch[16], comm[32]; int mask, next; mquot q; struct sub *link; } sub;
+typedef struct sub { char exch[16], comm[32], code[32]; int mask, next; mquot q; struct sub *link; } sub;   /* code: the contract followed */
 enum { J_LOGIN, J_SUB, J_UNSUB, J_HIST, J_COMM, J_CONT };
 typedef struct job { int kind, mask; uint32_t rid; mrequest req; char a[64], b[64], c[4096]; struct job *link; } job;
 typedef struct {
@@ -187,6 +187,16 @@ static int load_data(data *d, const char *path)
 
 static int same(const rec *r, const char *exch, const char *comm) { return !strcmp(r->exch, exch) && !strcmp(r->comm, comm); }
 
+/* The contract a continuous code stands for; an ordinary contract stands for itself; NULL for neither. */
+static const char *find_code(data *d, const char *exch, const char *comm)
+{
+    for (int i = 0; i < d->nconts; i++)
+        if (!strcmp(d->conts[i].exch, exch) && !strcmp(d->conts[i].comm, comm)) return d->conts[i].code;
+    for (int i = 0; i < d->nrecs; i++)
+        if (same(&d->recs[i], exch, comm)) return d->recs[i].comm;
+    return NULL;
+}
+
 static int price_in_depth(double p, const mbook *b)
 {
     if (b->bid[0] <= 0 && b->ask[0] <= 0) return PID_NODATA;
@@ -244,21 +254,21 @@ static void deliver(conn *c, sub *s, int state)
         c->l->quotation_change(c->handle, &q, state);
 }
 
+/* A continuous code follows its contract's records; its quotes carry the subscribed code. */
 static void subscribe(conn *c, const char *exch, const char *comm, int mask)
 {
     sub *s = c->subs;
     while (s && (strcmp(s->exch, exch) || strcmp(s->comm, comm))) s = s->link;
     if (!s) {
-        int known = 0;
-        for (int i = 0; i < c->d.nrecs; i++) known |= same(&c->d.recs[i], exch, comm);
-        if (!known) return;                          /* the server has no such commodity */
+        const char *code = find_code(&c->d, exch, comm);
+        if (!code) return;                           /* the server has no such commodity */
         s = calloc(1, sizeof *s);
-        cpy(s->exch, exch, 16); cpy(s->comm, comm, 32);
+        cpy(s->exch, exch, 16); cpy(s->comm, comm, 32); cpy(s->code, code, 32);
         cpy(s->q.exchange, exch, 16); cpy(s->q.commodity, comm, 32);
         s->q.ts_state = TS_NORMAL;
         s->q.exist[0] = B_STATE;
         for (int i = 0; i < c->d.nrecs; i++)         /* the day so far: the history records */
-            if (!c->d.recs[i].live && same(&c->d.recs[i], exch, comm)) apply(&s->q, &c->d.recs[i]);
+            if (!c->d.recs[i].live && same(&c->d.recs[i], exch, s->code)) apply(&s->q, &c->d.recs[i]);
         s->link = c->subs; c->subs = s;
     }
     s->mask |= mask;
@@ -274,16 +284,6 @@ static void unsubscribe(conn *c, const char *exch, const char *comm, int mask)
             if (((*p)->mask & ~1) == 0) { sub *s = *p; *p = s->link; free(s); }
             return;
         }
-}
-
-/* The contract a continuous code stands for; an ordinary contract stands for itself; NULL for neither. */
-static const char *find_code(data *d, const char *exch, const char *comm)
-{
-    for (int i = 0; i < d->nconts; i++)
-        if (!strcmp(d->conts[i].exch, exch) && !strcmp(d->conts[i].comm, comm)) return d->conts[i].code;
-    for (int i = 0; i < d->nrecs; i++)
-        if (same(&d->recs[i], exch, comm)) return d->recs[i].comm;
-    return NULL;
 }
 
 /* ---- history: ticks, bars aggregated from the ticks, depth records over the asked range ---- */
@@ -431,7 +431,7 @@ static int replay(conn *c)
         }
     }
     for (sub *s = c->subs; s; s = s->link) {
-        while (s->next < c->d.nrecs && !(c->d.recs[s->next].live && same(&c->d.recs[s->next], s->exch, s->comm))) s->next++;
+        while (s->next < c->d.nrecs && !(c->d.recs[s->next].live && same(&c->d.recs[s->next], s->exch, s->code))) s->next++;
         if (s->next >= c->d.nrecs) continue;
         memset(s->q.update, 0, sizeof s->q.update);
         apply(&s->q, &c->d.recs[s->next++]);

@@ -78,6 +78,10 @@ public class PipeServerTests
                 Thread.Sleep(3000);                 // two more live trades of TXFL6 come in this time
                 Assert.DoesNotContain("T|", Got().Substring(mark));
 
+                Send(c, "S|TAIFEX|TXF1|0|");         // a continuous symbol: its contract's quotes
+                WaitFor("S|TAIFEX|TXF1|S||$");
+                WaitFor("T|TAIFEX|TXF1|23060|23049|23051|20261211084700|$");
+
                 Send(c, "Q|ConnectParam");
                 WaitFor("R|Account=");
                 Send(c, "S|TAIFEX|NOPE|0|");
