@@ -192,15 +192,27 @@ namespace MdcCSApi
         }
 
         /// <summary>
-        /// Exist/Update: column flags of Basic, Deal and Depth.
+        /// V: Deal_Extra's ask count, bid count, inner and outer volume, or Depth_Extra's ask count, ask volume,
+        /// bid count and bid volume; Open: their values at the open.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        private struct NStat
+        {
+            public Mdcs_Time Time;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)] public long[] V;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)] public long[] Open;
+        }
+
+        /// <summary>
+        /// Exist/Update: column flags of Basic, Deal, Depth, Deal_Extra and Depth_Extra.
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
         private struct NQuotation
         {
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)] public byte[] Exchange;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)] public byte[] Commodity;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)] public long[] Exist;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)] public long[] Update;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)] public long[] Exist;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)] public long[] Update;
             public int TsState;
             public int PriceInDepth;
             public double ReferencePrice;
@@ -208,6 +220,7 @@ namespace MdcCSApi
             public double Last, Bid, Ask, Open, High, Low, OpenInterest;
             public long Volume, Amount, TotalVolume, TotalAmount, BidVolume, AskVolume;
             public NBook Depth;
+            public NStat DealExtra, DepthExtra;
         }
 
         [StructLayout(LayoutKind.Sequential)]
@@ -333,6 +346,16 @@ namespace MdcCSApi
             q.Depth.AskPrice1 = b.Ask[0]; q.Depth.AskPrice2 = b.Ask[1]; q.Depth.AskPrice3 = b.Ask[2]; q.Depth.AskPrice4 = b.Ask[3]; q.Depth.AskPrice5 = b.Ask[4];
             q.Depth.BidVolume1 = b.BidVolume[0]; q.Depth.BidVolume2 = b.BidVolume[1]; q.Depth.BidVolume3 = b.BidVolume[2]; q.Depth.BidVolume4 = b.BidVolume[3]; q.Depth.BidVolume5 = b.BidVolume[4];
             q.Depth.AskVolume1 = b.AskVolume[0]; q.Depth.AskVolume2 = b.AskVolume[1]; q.Depth.AskVolume3 = b.AskVolume[2]; q.Depth.AskVolume4 = b.AskVolume[3]; q.Depth.AskVolume5 = b.AskVolume[4];
+            NStat x = n.DealExtra;
+            q.Deal_Extra._flag = new QuotFlag<QuotColumnDealExtra>(n.Exist[3], n.Update[3]);
+            q.Deal_Extra.DateTime = ToDate(x.Time);
+            q.Deal_Extra.AskCount = x.V[0]; q.Deal_Extra.BidCount = x.V[1]; q.Deal_Extra.InnVolume = x.V[2]; q.Deal_Extra.OutVolume = x.V[3];
+            q.Deal_Extra.OpenAskCount = x.Open[0]; q.Deal_Extra.OpenBidCount = x.Open[1]; q.Deal_Extra.OpenInnVolume = x.Open[2]; q.Deal_Extra.OpenOutVolume = x.Open[3];
+            x = n.DepthExtra;
+            q.Depth_Extra._flag = new QuotFlag<QuotColumnDepthExtra>(n.Exist[4], n.Update[4]);
+            q.Depth_Extra.DateTime = ToDate(x.Time);
+            q.Depth_Extra.AskCount = x.V[0]; q.Depth_Extra.AskVolume = x.V[1]; q.Depth_Extra.BidCount = x.V[2]; q.Depth_Extra.BidVolume = x.V[3];
+            q.Depth_Extra.OpenAskCount = x.Open[0]; q.Depth_Extra.OpenAskVolume = x.Open[1]; q.Depth_Extra.OpenBidCount = x.Open[2]; q.Depth_Extra.OpenBidVolume = x.Open[3];
             return q;
         }
 

@@ -17,15 +17,19 @@
 /* ---- layouts shared with 001_MdcCSApi/src/MdcSession.cs ---- */
 typedef struct { int32_t date, time; } mtime;   /* yyyymmdd, hhmmssfff */
 typedef struct { mtime t; double bid[5], ask[5]; int64_t bidvol[5], askvol[5]; } mbook;
+/* Deal_Extra: ask count, bid count, inner volume, outer volume; Depth_Extra: ask count, ask volume, bid count,
+   bid volume; open: their values at the day's first record */
+typedef struct { mtime t; int64_t v[4], open[4]; } mstat;
 typedef struct {
     char exchange[16], commodity[32];
-    int64_t exist[3], update[3];                    /* Basic, Deal, Depth column flags */
+    int64_t exist[5], update[5];                    /* Basic, Deal, Depth, Deal_Extra, Depth_Extra column flags */
     int32_t ts_state, price_in_depth;
     double reference_price;
     mtime deal_time;
     double last, bid, ask, open, high, low, open_interest;
     int64_t volume, amount, total_volume, total_amount, bid_volume, ask_volume;
     mbook depth;
+    mstat deal_extra, depth_extra;
 } mquot;
 typedef struct { mtime t; double price; int64_t volume, amount; int32_t price_in_depth; } mtick;
 typedef struct {
@@ -66,12 +70,15 @@ enum { B_STATE = 1, B_REF = 2 };
 enum { D_TIME = 1, D_LAST = 2, D_BID = 4, D_ASK = 8, D_OPEN = 0x10, D_HIGH = 0x20, D_LOW = 0x40, D_VOL = 0x80,
        D_AMT = 0x100, D_TVOL = 0x200, D_TAMT = 0x400, D_BIDVOL = 0x800, D_ASKVOL = 0x1000, D_AVG = 0x2000, D_PID = 0x8000 };
 enum { P_SYMBOL = 1, P_TIME = 2 };                  /* level n: bid bit 4 << 2n, ask bit 8 << 2n */
+/* Deal_Extra/Depth_Extra columns: Symbol 1, DateTime 2, and what a change of each value flags: Deal_Extra's counts
+   Price 0x10, inner/outer volume InnVolume 4/OutVolume 8 and Volume 0x20; Depth_Extra's counts Price 4, volumes Volume 8 */
+static const int64_t x_cols[2][4] = { { 0x10, 0x10, 0x4 | 0x20, 0x8 | 0x20 }, { 4, 8, 4, 8 } };
 
 /* ---- the server's data, read from MDC_DATA_FILE at each sign-in ---- */
-enum { R_TICK, R_DEPTH, R_STATE, R_ANN };
+enum { R_TICK, R_DEPTH, R_STATE, R_ANN, R_DEALX, R_DEPTHX };
 typedef struct {
     int kind, live; char exch[16], comm[32]; mtime t;
-    double price; int64_t vol, amt; int state; mbook book; mannounce ann;
+    double price; int64_t vol, amt, x[4]; int state; mbook book; mannounce ann;
 } rec;
 typedef struct { char exch[16]; mroot r; } root_rec;
 typedef struct { char exch[16], comm[32], code[32]; } cont_rec;
@@ -156,7 +163,8 @@ static int load_data(data *d, const char *path)
             cpy(a->title, f[1], 256); cpy(a->text, f[2], 4096); a->flag = atoi(f[3]);
         }
         else if ((!strcmp(f[0], "T") && n > 5) || (!strcmp(f[0], "D") && n > 7) ||
-                 (!strcmp(f[0], "S") && n > 4) || (!strcmp(f[0], "AC") && n > 3)) {
+                 (!strcmp(f[0], "S") && n > 4) || (!strcmp(f[0], "AC") && n > 3) ||
+                 (!strcmp(f[0], "TX") && n > 7) || (!strcmp(f[0], "DX") && n > 7)) {
             d->recs = grow(d->recs, d->nrecs, sizeof(rec));
             rec *r = &d->recs[d->nrecs++];
             memset(r, 0, sizeof *r);
@@ -167,7 +175,10 @@ static int load_data(data *d, const char *path)
                 continue;
             }
             cpy(r->exch, f[1], 16); cpy(r->comm, f[2], 32); r->t = parse_time(f[3]);
-            if (f[0][0] == 'T') {
+            if (f[0][1] == 'X') {
+                r->kind = f[0][0] == 'T' ? R_DEALX : R_DEPTHX;
+                for (int i = 0; i < 4; i++) r->x[i] = atoll(f[4 + i]);
+            } else if (f[0][0] == 'T') {
                 r->kind = R_TICK; r->price = atof(f[4]); r->vol = atoll(f[5]);
                 r->amt = n > 6 ? atoll(f[6]) : (int64_t)(r->price * r->vol + 0.5);
             } else if (f[0][0] == 'S') {
@@ -241,16 +252,32 @@ static void apply(mquot *q, const rec *r)
         q->bid_volume = r->book.bidvol[0]; q->ask_volume = r->book.askvol[0];
         q->exist[1] |= D_BID | D_ASK | D_BIDVOL | D_ASKVOL;
         q->update[1] |= D_BID | D_ASK | D_BIDVOL | D_ASKVOL;
+    } else if (r->kind == R_DEALX || r->kind == R_DEPTHX) {
+        int k = r->kind == R_DEALX ? 0 : 1;
+        mstat *st = k ? &q->depth_extra : &q->deal_extra;
+        int64_t u = P_TIME;
+        if (st->t.date != r->t.date) memcpy(st->open, r->x, sizeof st->open);   /* the day's first: the open values */
+        for (int i = 0; i < 4; i++) {
+            if (r->x[i] != st->v[i]) u |= x_cols[k][i];
+            q->exist[3 + k] |= P_SYMBOL | P_TIME | x_cols[k][i];
+        }
+        st->t = r->t;
+        memcpy(st->v, r->x, sizeof st->v);
+        q->update[3 + k] |= u;
     }
 }
 
-/* Sends q with only the subscribed sections (mask bits 2 Deal, 4 Depth); nothing when none changed. */
+/* Sends q with only the subscribed sections (mask bits 2 Deal, 4 Depth, 8 Deal_Extra, 16 Depth_Extra); nothing
+   when none changed. */
 static void deliver(conn *c, sub *s, int state)
 {
     mquot q = s->q;
-    if (!(s->mask & 2)) q.exist[1] = q.update[1] = 0;
-    if (!(s->mask & 4)) q.exist[2] = q.update[2] = 0;
-    if ((q.update[0] | q.update[1] | q.update[2]) && c->l->quotation_change)
+    int64_t any = q.update[0];
+    for (int i = 1; i < 5; i++) {
+        if (!(s->mask & 1 << i)) q.exist[i] = q.update[i] = 0;
+        any |= q.update[i];
+    }
+    if (any && c->l->quotation_change)
         c->l->quotation_change(c->handle, &q, state);
 }
 

@@ -7,8 +7,8 @@ using TSSupport.DataFeeds;
 using Xunit;
 
 /// <summary>
-/// Jobs 9 and 10: history and realtime charts of stubs/mdcapi/sample.txt, driven as in TelveToTests (times UTC+8,
-/// TAIFEX day session); then the session and bar-time rules of Symbol that both rest on.
+/// Jobs 9 and 10: history and realtime charts of stubs/mdcapi/sample.txt, of contracts and of a statistics field,
+/// driven as in TelveToTests (times UTC+8, TAIFEX day session); then the session and bar-time rules of Symbol that both rest on.
 /// </summary>
 public partial class TelveToTests
 {
@@ -104,6 +104,19 @@ public partial class TelveToTests
 
         DateTime last = DateTime.Now;
         ((ItsSupplier)Feed).UnadviseTransaction(94);
+        Closed(last);
+    }
+
+    [Fact]
+    public void RealtimeOfAStatisticsFieldGivesItsLiveValues()
+    {
+        Charts c = ChartSink();
+        AdviseRealtime(95, "TXFZ26_DV", Resolution.eR_TICK, DateTime.Now.AddYears(1));      // inner volume (Deal_Extra)
+        Assert.True(Pump(() => c.Appended(95, true).Contains("09:01:05 13 0")));
+        Assert.Equal(new[] { "09:01:05 13 0" }, c.Appended(95, true));                     // only when it changes
+
+        DateTime last = DateTime.Now;
+        ((ItsSupplier)Feed).UnadviseTransaction(95);
         Closed(last);
     }
 
