@@ -136,6 +136,7 @@ namespace alreNex
            
 
             nicon_.ContextMenu = nctmenu;
+            this.Disposed += delegate(object Sender, EventArgs e) { nicon_.Dispose(); };
             closeToIcon();
         }
 
