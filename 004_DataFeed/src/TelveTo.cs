@@ -1180,27 +1180,24 @@ namespace DataFeed
 
         private void OnUnadviseTransaction(TransactionBase tran)
         {
-            // The disconnected status and the center Unadvise call run only when PublicWork
-            // logging is on, so with that flag off a chart transaction ends without either.
-            if (Log.IsLog(LogFlag.PublicWork))
+            // The disconnected status and the center Unadvise call run whatever the log flags;
+            // Log.Write itself drops the lines when PublicWork logging is off.
+            TransactionCharts historyTran = tran as TransactionCharts;
+
+            if (historyTran != null)
             {
-                TransactionCharts historyTran = tran as TransactionCharts;
+                ItsSupplierListener_Status(tran.Id, historyTran.Parameter.Mode, historyTran.Symbol.ToUTC(DateTime.Now), (int)ConnectionStatus.eCS_DISCONNECTED);
 
-                if (historyTran != null)
+                switch (historyTran.Parameter.Mode)
                 {
-                    ItsSupplierListener_Status(tran.Id, historyTran.Parameter.Mode, historyTran.Symbol.ToUTC(DateTime.Now), (int)ConnectionStatus.eCS_DISCONNECTED);
-
-                    switch (historyTran.Parameter.Mode)
-                    {
-                        case RequestMode.eRM_History:
-                            Log.Write(LogFlag.PublicWork, string.Format("[History] Unadvise Id={0}", tran.ToStringId()));
-                            center_.Unadvise();
-                            break;
-                        case RequestMode.eRM_RealTime:
-                            Log.Write(LogFlag.PublicWork, string.Format("[Realtime] Unadvise Id={0} Symbol=[{1}]", tran.ToStringId(), tran.Symbol));
-                            center_.Unadvise();
-                            break;
-                    }
+                    case RequestMode.eRM_History:
+                        Log.Write(LogFlag.PublicWork, string.Format("[History] Unadvise Id={0}", tran.ToStringId()));
+                        center_.Unadvise();
+                        break;
+                    case RequestMode.eRM_RealTime:
+                        Log.Write(LogFlag.PublicWork, string.Format("[Realtime] Unadvise Id={0} Symbol=[{1}]", tran.ToStringId(), tran.Symbol));
+                        center_.Unadvise();
+                        break;
                 }
             }
         }

@@ -589,7 +589,7 @@ namespace DataFeed
                     {
                         Log.Write(LogFlag.PublicWork,
                             String.Format("[TranChart] COMPLETE Id = {0:X}-{1:X}, Symbol = {2}({3})",
-                            View.Id, this.Id, this.Symbol.Name, ((SubscribeProxy)sub_proxy_).Symbol.MdcName));
+                            View.Id, this.Id, this.Symbol.Name, ((SubscribeProxy)sub_proxy_)?.Symbol.MdcName));
 
                         Parameter.Datafeed.ItsSupplierListener2_OnEvent(Id, tagSupplierEvent.eSE_Complete, null);
                     }
@@ -598,7 +598,7 @@ namespace DataFeed
                 {
                     Log.Write(LogFlag.PublicWork,
                     String.Format("[TranChart] ItsSupplierListener2_OnEvent fail COMPLETE Id = {0:X}-{1:X}, Symbol = {2}({3}), msg = {4}",
-                    View.Id, this.Id, this.Symbol.Name, ((SubscribeProxy)sub_proxy_).Symbol.MdcName, ex.Message));
+                    View.Id, this.Id, this.Symbol.Name, ((SubscribeProxy)sub_proxy_)?.Symbol.MdcName, ex.Message));
                 }
             });
             lock (this)

@@ -86,6 +86,40 @@ public partial class TelveToTests
         Closed(last);
     }
 
+    /// <summary>With PublicWork logging off, Unadvise still gives the center back the history's reference.</summary>
+    [Fact]
+    public void UnadviseReleasesTheCenterWithoutPublicWorkLog()
+    {
+        Charts c = ChartSink();
+        int refs = Center.PlugInRefCount;
+        LogFlag flags = Log.MCFlag;
+        Log.MCFlag = LogFlag.NOTHING;
+        AdviseHistory(96, "TXFZ26", Resolution.eR_MINUTE, new DateTime(2026, 12, 10, 8, 0, 0), new DateTime(2026, 12, 11, 14, 0, 0));
+        Assert.True(Pump(() => c.Of(96).Contains(tagSupplierEvent.eSE_Complete)));
+        DateTime last = DateTime.Now;
+        ((ItsSupplier)Feed).UnadviseTransaction(96);
+        Log.MCFlag = flags;
+        Assert.Equal(refs, Center.PlugInRefCount);
+        Closed(last);
+    }
+
+    /// <summary>A realtime whose subscription failed still completes at its finish (here a session open, the next minute).</summary>
+    [Fact]
+    public void RealtimeOfAnUnknownSymbolCompletesAtItsFinish()
+    {
+        Charts c = ChartSink();
+        DateTime now = DateTime.UtcNow.AddHours(8), fin = now.Date.AddHours(now.Hour).AddMinutes(now.Minute + (now.Second < 58 ? 1 : 2));
+        int fd, ft, day = (int)fin.DayOfWeek;
+        Ole(fin, out fd, out ft);
+        ((ItsSupplierEx)Feed).AdviseRealtime(97, 97, 1, 97, "NOPE", "NOPE", (int)SymbolCategory.eSC_FUTURE, 1, (int)Resolution.eR_TICK,
+            (int)Field.eF_TRADE, 1, "TAIFEX", fd, ft, $"{day} {fin:HHmm} {day} 2400", "480", "480");
+        Assert.True(Pump(() => c.Of(97).Contains(tagSupplierEvent.eSE_Complete), 75000));
+
+        DateTime last = DateTime.Now;
+        ((ItsSupplier)Feed).UnadviseTransaction(97);
+        Closed(last);
+    }
+
     [Fact]
     public void RealtimeGivesTheLiveTradesUntilUnadvised()
     {
