@@ -1360,6 +1360,7 @@ namespace DataFeed
 						{
 							Log.Write(LogFlag.PublicWork, string.Format("TranChart Unsubscribe Id = {0:X}, Symbol = {1}({2})", Id, sub_proxy_.Symbol.McName, sub_proxy_.Symbol.MdcName));
 							DatafeedCenter.Guide.UnSubscribe(sub_proxy_);
+							sub_proxy_ = null;
 						}
 						ChartSymb_ = checkSymbol;
 						field_ = checkSymbol.MdcField;
@@ -1370,7 +1371,7 @@ namespace DataFeed
 						}
 						catch (Exception ex)
 						{
-							Log.Write(LogFlag.PublicWork, string.Format("TranChart Subscribe Fail Id = {0:X}, Symbol = {1}({2}), msg = {3}", Id, sub_proxy_.Symbol.McName, sub_proxy_.Symbol.MdcName, ex.Message));
+							Log.Write(LogFlag.PublicWork, string.Format("TranChart Subscribe Fail Id = {0:X}, Symbol = {1}({2}), msg = {3}", Id, checkSymbol.McName, checkSymbol.MdcName, ex.Message));
                         }
 					}
 				}

@@ -1335,6 +1335,7 @@ namespace DataFeed
                         Id, ((SubscribeProxy)sub_proxy_).Symbol.McName, ((SubscribeProxy)sub_proxy_).Symbol.MdcName));
 
                     DatafeedCenter.Guide.UnSubscribe(sub_proxy_);
+                    sub_proxy_ = null;
                 }
 
                 ChartSymb_ = MdcSymb;
@@ -1353,7 +1354,7 @@ namespace DataFeed
                 {
                     Log.Write(LogFlag.PublicWork,
                         String.Format("TranChart Subscribe Fail Id = {0:X}, Symbol = {1}({2}), msg = {3}",
-                        Id, ((SubscribeProxy)sub_proxy_).Symbol.McName, ((SubscribeProxy)sub_proxy_).Symbol.MdcName, ex.Message));
+                        Id, MdcSymb.McName, MdcSymb.MdcName, ex.Message));
                 }
             }
 

@@ -273,6 +273,7 @@ namespace DataFeed
                     {
                         Log.Write(LogFlag.PublicWork, string.Format("TranDOM Unsubscribe Id = {0:X}, Symbol = {1}({2})", Id, Symbol.Name, sub_proxy_.Symbol.MdcName));
                         DatafeedCenter.Guide.UnSubscribe(sub_proxy_);
+                        sub_proxy_ = null;
                     }
                     try
                     {
@@ -283,7 +284,7 @@ namespace DataFeed
                     }
                     catch (System.Exception err)
                     {
-                        Log.Write(LogFlag.PublicWork, string.Format("TranDOM Subscribe Fail Id = {0:X}, Symbol = {1}({2}), msg = {3}", Id, sub_proxy_.Symbol.McName, sub_proxy_.Symbol.MdcName, err.Message));
+                        Log.Write(LogFlag.PublicWork, string.Format("TranDOM Subscribe Fail Id = {0:X}, Symbol = {1}({2}), msg = {3}", Id, msymb.McName, msymb.MdcName, err.Message));
                     }
                 }
             }
