@@ -405,6 +405,13 @@ namespace DataFeed
             {
                 symbolName = this.Symbol.Name;
             }
+            // The platform's symbol name is always put back to the value it had on entry, even
+            // though the real-time branch above overwrote it. From here on the caller sees the
+            // requested name, and the resolved code lives only in the returned MiddSymbol.
+            if (ktSymbolName != this.Symbol.Name)
+            {
+                this.Symbol.Name = ktSymbolName;
+            }
             MiddSymbol symbol;
             // The lookup tries three times: first the cached symbol table, then the table again
             // after a reload from the symbol file, and last a MiddSymbol built by McName2Mdc. It
@@ -421,13 +428,6 @@ namespace DataFeed
             {
                 Log.Write(LogFlag.PublicWork, String.Format("[C002]無法轉換 {0} 商品代碼，請嘗試重新載入商品清單", symbolName));
                 throw new Exception(String.Format("[C002]無法轉換 {0} 商品代碼，請嘗試重新載入商品清單", symbolName));
-            }
-            // The platform's symbol name is always put back to the value it had on entry, even
-            // though the real-time branch above overwrote it. From here on the caller sees the
-            // requested name, and the resolved code lives only in the returned MiddSymbol.
-            if (ktSymbolName != this.Symbol.Name)
-            {
-                this.Symbol.Name = ktSymbolName;
             }
             symbol.MdcCondition = MdcCond;
             // When the resolved code differs from the requested name, McName and McDesc are
