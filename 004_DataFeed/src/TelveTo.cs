@@ -1045,7 +1045,14 @@ namespace DataFeed
                 // ItsStatusLineListener は別スレッドから呼ぶ
                 Thread thread = new Thread(delegate()
                 {
-                    m_status_sink.StatusLine(Id, Data);
+                    try
+                    {
+                        m_status_sink.StatusLine(Id, Data);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Write(ex);
+                    }
                 });
                 thread.Start();
             }
