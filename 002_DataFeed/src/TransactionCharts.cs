@@ -1041,71 +1041,81 @@ namespace DataFeed
                 tsState = Quotation.Basic.TsState;
             }
             
-            if ((State & QuotationState.qsUpdated) == QuotationState.qsUpdated)
+            // Live ticks go into the tick queue and the buffered list under the same lock as doOne
+            // and the request replies, so none is drained or replayed while being added.
+            Monitor.Enter(this);
+            try
             {
-                // A full update carrying the Closed state closes the last bar instead of pushing a
-                // tick.
-                if (Quotation.Basic._flag.IsUpdateAll(QuotColumnBasic.TsState) && Quotation.Basic.TsState == TradeSessionState.tsClosed) // 收盤, 最後一筆K棒, 要標記Close狀態
+                if ((State & QuotationState.qsUpdated) == QuotationState.qsUpdated)
                 {
-                    CloseBar_();
-                }
-                else if (((int)sub_proxy_.TypeFlag & 1) == 1)
-                {
-                    uint volume = (uint)Quotation.Deal.Volume;
-                    if (4 == sub_proxy_.Symbol.McCate)
-                        volume = (uint)Quotation.Deal.Amount;
+                    // A full update carrying the Closed state closes the last bar instead of pushing a
+                    // tick.
+                    if (Quotation.Basic._flag.IsUpdateAll(QuotColumnBasic.TsState) && Quotation.Basic.TsState == TradeSessionState.tsClosed) // 收盤, 最後一筆K棒, 要標記Close狀態
+                    {
+                        CloseBar_();
+                    }
+                    else if (((int)sub_proxy_.TypeFlag & 1) == 1)
+                    {
+                        uint volume = (uint)Quotation.Deal.Volume;
+                        if (4 == sub_proxy_.Symbol.McCate)
+                            volume = (uint)Quotation.Deal.Amount;
 
-                    if (Quotation.Deal._flag.IsUpdateSome(QuotColumnDeal.LastPriceState))
-                    {
-                        PushTick_(new TickData(Quotation.Deal.DateTime, Quotation.Deal.LastPrice, volume, (uint)Quotation.Deal.Amount, PriceInDepth2BarStatus(Quotation.Deal.PriceInDepth)), true);
+                        if (Quotation.Deal._flag.IsUpdateSome(QuotColumnDeal.LastPriceState))
+                        {
+                            PushTick_(new TickData(Quotation.Deal.DateTime, Quotation.Deal.LastPrice, volume, (uint)Quotation.Deal.Amount, PriceInDepth2BarStatus(Quotation.Deal.PriceInDepth)), true);
+                        }
+                        // 美股沒PriceInDepth, (Bug 債券市場) 用這方式抓逐筆，但會剩最後一筆 LastPrice = 0
+                        else if (4 == sub_proxy_.Symbol.McCate && Quotation.Commodity.IndexOf("-") > 0)
+                        {
+                            PushTick_(new TickData(Quotation.Deal.DateTime, Quotation.Deal.LastPrice, volume, (uint)Quotation.Deal.Amount, PriceInDepth2BarStatus(Quotation.Deal.PriceInDepth)), true);
+                        }
+                        else if (4 == sub_proxy_.Symbol.McCate && Quotation.Deal.TotalVolume == 0)
+                        {
+                            PushTick_(new TickData(Quotation.Deal.DateTime, Quotation.Deal.LastPrice, volume, (uint)Quotation.Deal.Amount, PriceInDepth2BarStatus(Quotation.Deal.PriceInDepth)), true);
+                        }
+                        lastQuotationTime = Quotation.Deal.DateTime;
                     }
-                    // 美股沒PriceInDepth, (Bug 債券市場) 用這方式抓逐筆，但會剩最後一筆 LastPrice = 0
-                    else if (4 == sub_proxy_.Symbol.McCate && Quotation.Commodity.IndexOf("-") > 0)
+                    else if (((int)sub_proxy_.TypeFlag & 2) != 0)
                     {
-                        PushTick_(new TickData(Quotation.Deal.DateTime, Quotation.Deal.LastPrice, volume, (uint)Quotation.Deal.Amount, PriceInDepth2BarStatus(Quotation.Deal.PriceInDepth)), true);
+                        if (Quotation.Depth._flag.IsUpdateSome(QuotColumnDepth.BestBid1 | QuotColumnDepth.BestBidVol1 | QuotColumnDepth.BestAsk1 | QuotColumnDepth.BestAskVol1))
+                        {
+                            DateTime datetime;
+                            double price;
+                            uint volume;
+                            if (GetDatetimePriceVolume(ref Quotation, sub_proxy_.Symbol, out datetime, out price, out volume))
+                                PushTick_(new TickData(datetime, price, volume, 0u, BarStatus.eBS_BAR_TRADE_BETWEEN_ASK_BID), true);
+                            lastQuotationTime = Quotation.Depth.DateTime;
+                        }
                     }
-                    else if (4 == sub_proxy_.Symbol.McCate && Quotation.Deal.TotalVolume == 0)
+                    else if (((int)sub_proxy_.TypeFlag & 4) == 4)
                     {
-                        PushTick_(new TickData(Quotation.Deal.DateTime, Quotation.Deal.LastPrice, volume, (uint)Quotation.Deal.Amount, PriceInDepth2BarStatus(Quotation.Deal.PriceInDepth)), true);
+                        if (Quotation.Deal_Extra._flag.IsUpdateSome(QuotColumnDealExtra.LastPriceState | QuotColumnDealExtra.LastTradeVol))
+                        {
+                            DateTime datetime;
+                            double price;
+                            uint volume;
+                            if (GetDatetimePriceVolume(ref Quotation, sub_proxy_.Symbol, out datetime, out price, out volume))
+                                PushTick_(new TickData(datetime, price, volume, 0u, BarStatus.eBS_BAR_TRADE_BETWEEN_ASK_BID), true);
+                            lastQuotationTime = Quotation.Deal_Extra.DateTime;
+                        }
                     }
-                    lastQuotationTime = Quotation.Deal.DateTime;
+                    else if (((int)sub_proxy_.TypeFlag & 8) == 8)
+                    {
+                        if (Quotation.Depth_Extra._flag.IsUpdateSome(QuotColumnDepthExtra.BestBid1 | QuotColumnDepthExtra.BestAsk1 | QuotColumnDepthExtra.OpenInterest))
+                        {
+                            DateTime datetime;
+                            double price;
+                            uint volume;
+                            if (GetDatetimePriceVolume(ref Quotation, sub_proxy_.Symbol, out datetime, out price, out volume))
+                                PushTick_(new TickData(datetime, price, volume, 0u, BarStatus.eBS_BAR_TRADE_BETWEEN_ASK_BID), true);
+                            lastQuotationTime = Quotation.Depth_Extra.DateTime;
+                        }
+                    }
                 }
-                else if (((int)sub_proxy_.TypeFlag & 2) != 0)
-                {
-                    if (Quotation.Depth._flag.IsUpdateSome(QuotColumnDepth.BestBid1 | QuotColumnDepth.BestBidVol1 | QuotColumnDepth.BestAsk1 | QuotColumnDepth.BestAskVol1))
-                    {
-                        DateTime datetime;
-                        double price;
-                        uint volume;
-                        if (GetDatetimePriceVolume(ref Quotation, sub_proxy_.Symbol, out datetime, out price, out volume))
-                            PushTick_(new TickData(datetime, price, volume, 0u, BarStatus.eBS_BAR_TRADE_BETWEEN_ASK_BID), true);
-                        lastQuotationTime = Quotation.Depth.DateTime;
-                    }
-                }
-                else if (((int)sub_proxy_.TypeFlag & 4) == 4)
-                {
-                    if (Quotation.Deal_Extra._flag.IsUpdateSome(QuotColumnDealExtra.LastPriceState | QuotColumnDealExtra.LastTradeVol))
-                    {
-                        DateTime datetime;
-                        double price;
-                        uint volume;
-                        if (GetDatetimePriceVolume(ref Quotation, sub_proxy_.Symbol, out datetime, out price, out volume))
-                            PushTick_(new TickData(datetime, price, volume, 0u, BarStatus.eBS_BAR_TRADE_BETWEEN_ASK_BID), true);
-                        lastQuotationTime = Quotation.Deal_Extra.DateTime;
-                    }
-                }
-                else if (((int)sub_proxy_.TypeFlag & 8) == 8)
-                {
-                    if (Quotation.Depth_Extra._flag.IsUpdateSome(QuotColumnDepthExtra.BestBid1 | QuotColumnDepthExtra.BestAsk1 | QuotColumnDepthExtra.OpenInterest))
-                    {
-                        DateTime datetime;
-                        double price;
-                        uint volume;
-                        if (GetDatetimePriceVolume(ref Quotation, sub_proxy_.Symbol, out datetime, out price, out volume))
-                            PushTick_(new TickData(datetime, price, volume, 0u, BarStatus.eBS_BAR_TRADE_BETWEEN_ASK_BID), true);
-                        lastQuotationTime = Quotation.Depth_Extra.DateTime;
-                    }
-                }
+            }
+            finally
+            {
+                Monitor.Exit(this);
             }
             if (chart_changed)
             {

@@ -1051,67 +1051,72 @@ namespace DataFeed
                 tsState = Quotation.Basic.TsState;
             }
 
-            if ((State & QuotationState.QS_UPDATE) == QuotationState.QS_UPDATE)
+            // Live ticks go into the tick queue and the buffered list under the same lock as
+            // doOne and the initial response, so none is drained or replayed while being added.
+            lock (this)
             {
-                // A full trade-status update that reports PreOpen closes the last bar, so the next
-                // tick starts a new bar instead of merging into the previous session's bar.
-                if (Quotation.Basic._flag.IsUpdateAll(QuotColumnBasic.eTradeStatus) &&
-                    Quotation.Basic.TsState == TradeSessionState.TS_PreOpen)
-                    CloseBar_();
-                else if ((sub_proxy_.TypeFlag & SubscribeDataType.Deal) == SubscribeDataType.Deal)
+                if ((State & QuotationState.QS_UPDATE) == QuotationState.QS_UPDATE)
                 {
-                    UInt32 vol = (UInt32)Quotation.Deal.Volume;
-                    if (4 == sub_proxy_.Symbol.McCate)
-                        vol = (UInt32)Quotation.Deal.Amount;
-                    TickData td = new TickData(Quotation.Deal.DateTime, Quotation.Deal.LastPrice, vol, (UInt32)Quotation.Deal.Amount, PriceInDepth2BarStatus(Quotation.Deal.PriceInDepth));
+                    // A full trade-status update that reports PreOpen closes the last bar, so the next
+                    // tick starts a new bar instead of merging into the previous session's bar.
+                    if (Quotation.Basic._flag.IsUpdateAll(QuotColumnBasic.eTradeStatus) &&
+                        Quotation.Basic.TsState == TradeSessionState.TS_PreOpen)
+                        CloseBar_();
+                    else if ((sub_proxy_.TypeFlag & SubscribeDataType.Deal) == SubscribeDataType.Deal)
+                    {
+                        UInt32 vol = (UInt32)Quotation.Deal.Volume;
+                        if (4 == sub_proxy_.Symbol.McCate)
+                            vol = (UInt32)Quotation.Deal.Amount;
+                        TickData td = new TickData(Quotation.Deal.DateTime, Quotation.Deal.LastPrice, vol, (UInt32)Quotation.Deal.Amount, PriceInDepth2BarStatus(Quotation.Deal.PriceInDepth));
 
-                    // Deal ticks are pushed only when the average price changed or, for McCate 4,
-                    // when the commodity name has a dash or the total volume is zero. Other deal
-                    // updates only advance lastQuotationTime.
-                    if (Quotation.Deal._flag.IsUpdateSome(QuotColumnDeal.eAvgPrice))
-                    {
-                        PushTick_(td, true);
+                        // Deal ticks are pushed only when the average price changed or, for McCate 4,
+                        // when the commodity name has a dash or the total volume is zero. Other deal
+                        // updates only advance lastQuotationTime.
+                        if (Quotation.Deal._flag.IsUpdateSome(QuotColumnDeal.eAvgPrice))
+                        {
+                            PushTick_(td, true);
+                        }
+                        else if (4 == sub_proxy_.Symbol.McCate && Quotation.Commodity.IndexOf("-") > 0)
+                        {
+                            PushTick_(td, true);
+                        }
+                        else if (4 == sub_proxy_.Symbol.McCate && Quotation.Deal.TotalVolume == 0)
+                        {
+                            PushTick_(td, true);
+                        }
+                        lastQuotationTime = Quotation.Deal.DateTime;
                     }
-                    else if (4 == sub_proxy_.Symbol.McCate && Quotation.Commodity.IndexOf("-") > 0)
+                    else if ((sub_proxy_.TypeFlag & SubscribeDataType.Depth) != SubscribeDataType.None)
                     {
-                        PushTick_(td, true);
+                        if (Quotation.Depth._flag.IsUpdateSome(QuotColumnDepth.eDateTimeDepth | QuotColumnDepth.Price |
+                            QuotColumnDepth.eVolume | QuotColumnDepth.eDateTimeNetChange |
+                            QuotColumnDepth.eNetChange | QuotColumnDepth.ePctChg |
+                            QuotColumnDepth.eUpTick | QuotColumnDepth.eDownTick | QuotColumnDepth.eUnchangedTick |
+                            QuotColumnDepth.eTotalTick | QuotColumnDepth.eTotalVolume | QuotColumnDepth.eTotalAmount |
+                            QuotColumnDepth.eOpenInterest))
+                        {
+                            if (GetDatetimePriceVolume(ref Quotation, sub_proxy_.Symbol, out var dt, out var p, out var v))
+                                PushTick_(new TickData(dt, p, v, 0, BarStatus.eBS_BAR_TRADE_BETWEEN_ASK_BID), true);
+                            lastQuotationTime = Quotation.Depth.DateTime;
+                        }
                     }
-                    else if (4 == sub_proxy_.Symbol.McCate && Quotation.Deal.TotalVolume == 0)
+                    else if ((sub_proxy_.TypeFlag & SubscribeDataType.QBDeal) == SubscribeDataType.QBDeal)
                     {
-                        PushTick_(td, true);
+                        if (Quotation.Deal_Extra._flag.IsUpdateSome(QuotColumnDealExtra.Price | QuotColumnDealExtra.Volume))
+                        {
+                            if (GetDatetimePriceVolume(ref Quotation, sub_proxy_.Symbol, out var dt, out var p, out var v))
+                                PushTick_(new TickData(dt, p, v, 0, BarStatus.eBS_BAR_TRADE_BETWEEN_ASK_BID), true);
+                            lastQuotationTime = Quotation.Deal_Extra.DateTime;
+                        }
                     }
-                    lastQuotationTime = Quotation.Deal.DateTime;
-                }
-                else if ((sub_proxy_.TypeFlag & SubscribeDataType.Depth) != SubscribeDataType.None)
-                {
-                    if (Quotation.Depth._flag.IsUpdateSome(QuotColumnDepth.eDateTimeDepth | QuotColumnDepth.Price |
-                        QuotColumnDepth.eVolume | QuotColumnDepth.eDateTimeNetChange |
-                        QuotColumnDepth.eNetChange | QuotColumnDepth.ePctChg |
-                        QuotColumnDepth.eUpTick | QuotColumnDepth.eDownTick | QuotColumnDepth.eUnchangedTick |
-                        QuotColumnDepth.eTotalTick | QuotColumnDepth.eTotalVolume | QuotColumnDepth.eTotalAmount |
-                        QuotColumnDepth.eOpenInterest))
+                    else if ((sub_proxy_.TypeFlag & SubscribeDataType.QBDepth) == SubscribeDataType.QBDepth)
                     {
-                        if (GetDatetimePriceVolume(ref Quotation, sub_proxy_.Symbol, out var dt, out var p, out var v))
-                            PushTick_(new TickData(dt, p, v, 0, BarStatus.eBS_BAR_TRADE_BETWEEN_ASK_BID), true);
-                        lastQuotationTime = Quotation.Depth.DateTime;
-                    }
-                }
-                else if ((sub_proxy_.TypeFlag & SubscribeDataType.QBDeal) == SubscribeDataType.QBDeal)
-                {
-                    if (Quotation.Deal_Extra._flag.IsUpdateSome(QuotColumnDealExtra.Price | QuotColumnDealExtra.Volume))
-                    {
-                        if (GetDatetimePriceVolume(ref Quotation, sub_proxy_.Symbol, out var dt, out var p, out var v))
-                            PushTick_(new TickData(dt, p, v, 0, BarStatus.eBS_BAR_TRADE_BETWEEN_ASK_BID), true);
-                        lastQuotationTime = Quotation.Deal_Extra.DateTime;
-                    }
-                }
-                else if ((sub_proxy_.TypeFlag & SubscribeDataType.QBDepth) == SubscribeDataType.QBDepth)
-                {
-                    if (Quotation.Depth_Extra._flag.IsUpdateSome(QuotColumnDepthExtra.Price | QuotColumnDepthExtra.Volume))
-                    {
-                        if (GetDatetimePriceVolume(ref Quotation, sub_proxy_.Symbol, out var dt, out var p, out var v))
-                            PushTick_(new TickData(dt, p, v, 0, BarStatus.eBS_BAR_TRADE_BETWEEN_ASK_BID), true);
-                        lastQuotationTime = Quotation.Depth_Extra.DateTime;
+                        if (Quotation.Depth_Extra._flag.IsUpdateSome(QuotColumnDepthExtra.Price | QuotColumnDepthExtra.Volume))
+                        {
+                            if (GetDatetimePriceVolume(ref Quotation, sub_proxy_.Symbol, out var dt, out var p, out var v))
+                                PushTick_(new TickData(dt, p, v, 0, BarStatus.eBS_BAR_TRADE_BETWEEN_ASK_BID), true);
+                            lastQuotationTime = Quotation.Depth_Extra.DateTime;
+                        }
                     }
                 }
             }
