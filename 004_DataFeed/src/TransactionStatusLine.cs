@@ -371,8 +371,9 @@ namespace DataFeed
             {
                 // Tick feeds report cumulative volume, so last size is the difference from the
                 // previous tick. For example, 1200 then 1250 gives 50. The first tick after
-                // construction yields the full V.
-                uint uVol = V - uRefVol;
+                // construction, or after the volume restarted lower (a new session or a
+                // resubscribe), yields the full V.
+                uint uVol = V >= uRefVol ? V - uRefVol : V;
                 uRefVol = V;
                 // Tick feeds have no high, low, bid or ask, so the previous price stands in for
                 // open, low and prev. Change is P minus PrevP, and percent change is a fraction:
