@@ -866,6 +866,14 @@ namespace DataFeed
                         data = BarsPack.Bars2Bytes(sbar2s, 0, -1);
                     }
                     break;
+                case Resolution.eR_DAY:
+                    CloseBar_();
+                    SBarEx2[] sbarex2s = cdb2SBarEx2s(Symbol, BarStatus.eBS_BAR_OPEN | BarStatus.eBS_BAR_CLOSE | BarStatus.eBS_HISTORICAL_DATA);
+                    if (sbarex2s != null)
+                    {
+                        data = BarsPack.Bars2Bytes(sbarex2s, 0, -1);
+                    }
+                    break;
             }
             return data;
         }

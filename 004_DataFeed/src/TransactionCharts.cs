@@ -881,6 +881,15 @@ namespace DataFeed
                     if (bars2s != null)
                         result = BarsPack.Bars2Bytes(bars2s);
                     break;
+
+                case UniAPI.Resolution.eR_DAY:
+                    CloseBar_();
+
+                    SBarEx2[] barsEx2s = cdb2SBarEx2s(Symbol, BarStatus.eBS_BAR_OPEN | BarStatus.eBS_BAR_CLOSE | BarStatus.eBS_HISTORICAL_DATA);
+
+                    if (barsEx2s != null)
+                        result = BarsPack.Bars2Bytes(barsEx2s);
+                    break;
             }
 
             return result;
