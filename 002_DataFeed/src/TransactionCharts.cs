@@ -818,6 +818,12 @@ namespace DataFeed
             }
             else
             {
+                // Each piece's data is sent as its reply arrives, before the next piece is asked.
+                if (data != null)
+                {
+                    Parameter.Datafeed.ItsSupplierListener2_OnEvent(Id, tagSupplierEvent.eSE_REFRESH_BARS, data);
+                    data = null;
+                }
                 // 配合MC儲存的方式，設計成一組 Mdcs_Request 對應儲存一筆
 				if(RequestHistory())
 				{
@@ -826,11 +832,6 @@ namespace DataFeed
                 else
                 {
                     Log.Write(LogFlag.DebugWork, "Request History Finish");
-                    if (data != null)
-                    {
-                        Parameter.Datafeed.ItsSupplierListener2_OnEvent(Id, tagSupplierEvent.eSE_REFRESH_BARS, data);
-                        data = null;
-                    }
                     Parameter.Datafeed.ItsSupplierListener2_OnEvent(Id, tagSupplierEvent.eSE_STATE_MSG, null);
                     State = WorkState.Done;
                 }
