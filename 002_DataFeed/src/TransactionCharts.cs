@@ -58,6 +58,7 @@ namespace DataFeed
                     {
                         State = WorkState.NotWork;
                         Log.Write(LogFlag.PublicWork, "CANCEL!!!! Can't find Exchange(" + Symbol.Exchange.Name + ")");
+                        return;
                     }
 
                     switch (Parameter.Mode)
@@ -390,6 +391,7 @@ namespace DataFeed
                 switch (Parameter.Mode)
                 {
                     case RequestMode.eRM_History:
+                        chart_?.UnSubcribe();
                         State = WorkState.Done;
                         break;
                     case RequestMode.eRM_RealTime:
@@ -618,9 +620,9 @@ namespace DataFeed
             try
             {
                 DoSubcribe();
-                // The retry timer is disposed only when DoSubcribe did not throw, so a failed
+                // The retry timer is disposed only when DoSubcribe subscribed, so a failed
                 // attempt is tried again on the next tick of the timer.
-                if (ReSubcribeTimer !=null)
+                if (ReSubcribeTimer !=null && sub_proxy_ != null)
                 ReSubcribeTimer.Dispose();
             }
             catch (Exception ex)

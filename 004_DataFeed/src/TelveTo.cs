@@ -60,12 +60,14 @@ namespace DataFeed
 
                 // A missing key leaves the defaults set above; any read failure, such as a
                 // non-integer MC value, is swallowed so construction still succeeds.
-                RegistryKey rkeyread = Registry.CurrentUser.OpenSubKey(rkey);
-                if (rkeyread != null)
+                using (RegistryKey rkeyread = Registry.CurrentUser.OpenSubKey(rkey))
                 {
-                    // The stored MC value is the integer form of the log flags; the current flags
-                    // are the fallback when the value is absent.
-                    Log.MCFlag = Log.Int2Flag((int)rkeyread.GetValue("MC", (int)Log.MCFlag));
+                    if (rkeyread != null)
+                    {
+                        // The stored MC value is the integer form of the log flags; the current flags
+                        // are the fallback when the value is absent.
+                        Log.MCFlag = Log.Int2Flag((int)rkeyread.GetValue("MC", (int)Log.MCFlag));
+                    }
                 }
             }
             catch
@@ -1145,12 +1147,14 @@ namespace DataFeed
         {
             // Settings are saved and applied only when the dialog closes with OK; Cancel leaves
             // the current parameters in place.
-            Settings dlg = new Settings(center_.Guide.Params, SvcGuide.EnBrokerage.kwBrokerage);
-            if (DialogResult.OK == dlg.ShowDialog())
+            using (Settings dlg = new Settings(center_.Guide.Params, SvcGuide.EnBrokerage.kwBrokerage))
             {
-                // The edited parameters are saved to storage first, then swapped into the guide.
-                SvcGuide.ConnectionParams.SaveToStorage(dlg.Params, SvcGuide.EnBrokerage.kwAddin);
-                center_.Guide.Params = dlg.Params;
+                if (DialogResult.OK == dlg.ShowDialog())
+                {
+                    // The edited parameters are saved to storage first, then swapped into the guide.
+                    SvcGuide.ConnectionParams.SaveToStorage(dlg.Params, SvcGuide.EnBrokerage.kwAddin);
+                    center_.Guide.Params = dlg.Params;
+                }
             }
         }
 

@@ -133,12 +133,13 @@ namespace DataFeed
             {
                 if (this.Symbol != null && this.Symbol.Exchange != null)
                 {
-                    // A session that is not ready is logged and State is set, but execution still
-                    // continues into the mode switch below.
+                    // A session that is not ready is logged and leaves the work NotWork, with no
+                    // request or subscription.
                     if (!this.DatafeedCenter.Guide.SessionReady(this.Symbol.Exchange.Name))
                     {
                         State = WorkState.NotWork;
                         Log.Write(LogFlag.PublicWork, "CANCEL!!!! Can't find Exchange(" + this.Symbol.Exchange.Name + ")");
+                        return;
                     }
 
                     switch (Parameter.Mode)
@@ -412,6 +413,7 @@ namespace DataFeed
                 switch (Parameter.Mode)
                 {
                     case UniAPI.RequestMode.eRM_History:
+                        chart_?.Dispose();
                         State = WorkState.Done;
                         break;
 
@@ -635,7 +637,8 @@ namespace DataFeed
             try
             {
                 DoSubcribe();
-                ReSubcribeTimer?.Dispose();
+                if (sub_proxy_ != null)
+                    ReSubcribeTimer?.Dispose();
             }
             catch (Exception ex)
             {

@@ -123,7 +123,8 @@ namespace DataFeed
             try
             {
                 DoSubcribe();
-                ReSubcribeTimer?.Dispose();
+                if (sub_proxy_ != null)
+                    ReSubcribeTimer?.Dispose();
             }
             catch (Exception ex)
             {
