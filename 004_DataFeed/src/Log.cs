@@ -139,12 +139,13 @@ namespace DataFeed
           // is used only without a queue.
           Log.LogQueue.Enqueue(s);
 
-          // The worker is started lazily and restarted if it has ended.
+          // The worker is started lazily and restarted if it has ended. It is a background
+          // thread, so it does not keep the process alive.
           if (Log.LogThread == null || Log.LogThread.IsAlive == false)
           {
             try
             {
-              Log.LogThread = new Thread(Log.OnLogThread);
+              Log.LogThread = new Thread(Log.OnLogThread) { IsBackground = true };
               Log.LogThread.Start();
             }
             catch (Exception e)
@@ -169,7 +170,7 @@ namespace DataFeed
       {
         if (Log.LogQueue.Count > 0)
         {
-          // The loop never exits; it polls every 1 ms when the queue is empty.
+          // The loop never exits (the process ends it); it polls every 1 ms when the queue is empty.
           string s = (string)Log.LogQueue.Dequeue();
 
           if (Log.MC_writer != null)

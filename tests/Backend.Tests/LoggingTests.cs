@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using DataFeed;
 using SvcGuide;
@@ -113,6 +114,8 @@ public class LoggingTests
             Log.Write("queued");
             for (int i = 0; i < 100 && !(File.Exists(file) && File.ReadAllText(file).Contains("queued")); i++)
                 Thread.Sleep(20);
+            // It must not keep the process alive when the program ends.
+            Assert.True(((Thread)typeof(Log).GetField("LogThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).IsBackground);
         }
         finally
         {
