@@ -85,6 +85,7 @@ namespace DataFeed
     public static CycleQueue LogQueue = null;
 
     static Thread LogThread = null;
+    static readonly object LogThreadLock = new object();
     #endregion field
     #region kernel32
     [DllImport("kernel32.dll",EntryPoint="OutputDebugString")]
@@ -139,8 +140,9 @@ namespace DataFeed
           // is used only without a queue.
           Log.LogQueue.Enqueue(s);
 
-          // The worker is started lazily and restarted if it has ended. It is a background
-          // thread, so it does not keep the process alive.
+          // The worker is started lazily and restarted if it has ended; the lock lets only one
+          // thread start it. It is a background thread, so it does not keep the process alive.
+          lock (LogThreadLock)
           if (Log.LogThread == null || Log.LogThread.IsAlive == false)
           {
             try
