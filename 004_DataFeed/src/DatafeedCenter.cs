@@ -413,7 +413,8 @@ namespace DataFeed
 
         private static bool IsLikeName(string s, string symbol)
         {
-            return (symbol.IndexOf(s, StringComparison.OrdinalIgnoreCase) >= 0);
+            // A null text (a symbol without a description) matches nothing.
+            return (symbol != null && symbol.IndexOf(s, StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
         private static bool IsEqExchange(string s, string exchange)

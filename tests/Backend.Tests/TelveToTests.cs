@@ -144,6 +144,11 @@ public partial class TelveToTests
         Assert.Equal(new[] { "TXFF27", "TXFZ26" }, txf.Skip(1).Select(i => i.Name).OrderBy(n => n));
         Assert.Equal(new DateTime(2026, 12, 16), txf.Single(i => i.Name == "TXFZ26").Expiration);
         Assert.Equal("TXFF27", ((SymbolInfo[])find("2027", "taifex", "FUTURE")).Single().Name);   // description, any case
+        MiddSymbol f27 = Guide.SymbolCenter.McExchanges["TAIFEX"].Symbols["TXFF27"];
+        string desc = f27.McDesc;
+        f27.McDesc = null;                                            // a symbol without a description
+        try { Assert.Equal("TXFZ26", ((SymbolInfo[])find("2026", "TAIFEX", "FUTURE")).Single().Name); }
+        finally { f27.McDesc = desc; }
         Assert.Equal("2330", ((SymbolInfo[])find("*", "EMPTY_VALUE", "STOCK")).Single().Name);
         Assert.Equal("-1 No Symbols", find("TXF", "TWSE", "FUTURE"));
         Assert.Equal("-1 No Symbols", find("2330", "TWSE", "FUTURE"));
