@@ -1068,9 +1068,9 @@ namespace DataFeed
                         else if (this.Exchange != null && this.Exchange.Sessions != null)
                             r = this.Exchange.Sessions.GetRegion(dateTime, true);
 
-                        // The day bar is aligned to the session region's end. This needs sessions
-                        // on the symbol or exchange, because r stays null otherwise.
-                        dateTime = DateTimeKit.AdjustWeekMinute(dateTime, r.End);
+                        // The day bar is aligned to the session region's end; without sessions on
+                        // the symbol or exchange (r null) to the start of its day.
+                        dateTime = r != null ? DateTimeKit.AdjustWeekMinute(dateTime, r.End) : dateTime.Date;
                     } break;
             }
             return dateTime;
