@@ -259,6 +259,8 @@ namespace DataFeed
         {
           transactionDate = System.DateTime.Now.ToString("yyyyMMdd");
           strPath1 = m_completePath + System.IO.Path.DirectorySeparatorChar + transactionDate;
+          if (!Directory.Exists(strPath1))
+            Directory.CreateDirectory(strPath1);
           strPath = strPath1 + System.IO.Path.DirectorySeparatorChar + strCommodity + "-Tick-DataFeed(" + process.ProcessName + ")-" + transactionDate + "-err.log";
           // The CSV header is written only when the file is first created.
           if (!File.Exists(strPath))
@@ -274,7 +276,10 @@ namespace DataFeed
         }
         else
         {
+          // The transaction date's folder is made when missing, e.g. for a session past midnight.
           strPath1 = m_completePath + System.IO.Path.DirectorySeparatorChar + transactionDate;
+          if (!Directory.Exists(strPath1))
+            Directory.CreateDirectory(strPath1);
           strPath = strPath1 + System.IO.Path.DirectorySeparatorChar + strCommodity + "-Tick-DataFeed(" + process.ProcessName + ")-" + transactionDate + ".log";
           if (!File.Exists(strPath))
             isFileExists = false;
@@ -290,8 +295,8 @@ namespace DataFeed
       }
       catch (Exception exp)
       {
-        // The fallback uses the same folder, so if that folder is missing this write throws out of
-        // the method.
+        // The fallback uses the same folder, so if that folder could not be made this write throws
+        // out of the method.
         strPath1 = m_completePath + System.IO.Path.DirectorySeparatorChar + transactionDate;
         strPath = strPath1 + System.IO.Path.DirectorySeparatorChar + strCommodity + "-Tick-DataFeed(" + process.ProcessName + ")-" + transactionDate + "-err.log";
 

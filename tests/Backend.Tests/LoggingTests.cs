@@ -68,6 +68,18 @@ public class LoggingTests
             File.Delete(f);
     }
 
+    [Fact]
+    public void TickRecordsOfAnotherDayGoToThatDaysFolder()
+    {
+        string sym = "T" + Guid.NewGuid().ToString("N"), dir = Path.Combine(Path.GetDirectoryName(FindDelay.SetDataFeedLogPath()), "20000102");
+        string file = dir + Sep + sym + "-Tick-DataFeed(" + Proc + ")-20000102.log";
+        new FindDelay(FindDelay.SetDataFeedLogPath()).Write(sym, "20000102", "a");
+        string[] lines = File.ReadAllLines(file);
+        File.Delete(file);
+        Directory.Delete(dir);
+        Assert.Equal("a", lines[1]);
+    }
+
     /// <summary>CommodityLog's root "C:" is no drive on Linux: its dated folders are made under the working directory.</summary>
     [Theory]
     [InlineData("Write", "Tick")]
