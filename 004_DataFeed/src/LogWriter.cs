@@ -14,8 +14,8 @@ namespace DataFeed
   public class LogWriter : ILogWriter
   {
     /// <summary>
-    /// Static, so only the first Initialize in the process creates the folder and deletes the old
-    /// file; later instances just reuse the path.
+    /// Static, so only the first Initialize in the process deletes the old file; later instances
+    /// just make their folder and reuse the path.
     /// </summary>
     static bool initialized = false;
 
@@ -30,13 +30,13 @@ namespace DataFeed
       Process prcs = Process.GetCurrentProcess();
       string moduleName = Process.GetCurrentProcess().ProcessName + "(k)";
       strPath += String.Format(@"\Local\Temp\Ts Support\Logs\TSSupplier\{0}", Category);
+      if (!Directory.Exists(strPath))
+        Directory.CreateDirectory(strPath);
       if (initialized)
       {
         strPath += String.Format(@"\{0}[{1}].log", Id, moduleName);
         return;
       }
-      if (!Directory.Exists(strPath))
-        Directory.CreateDirectory(strPath);
       strPath += String.Format(@"\{0}[{1}].log", Id, moduleName);
       if (File.Exists(strPath))
         File.Delete(strPath);
@@ -52,9 +52,11 @@ namespace DataFeed
     {
       // Log path
       strPath = Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)).FullName;
-      // Unlike the two-argument overload, this one never creates the folder, and always deletes
-      // any existing file.
-      strPath += String.Format(@"\Local\Temp\Ts Support\Logs\{0}\{1}[{2}].log", Category, Id, fileName);
+      // Unlike the two-argument overload, this one always deletes any existing file.
+      strPath += String.Format(@"\Local\Temp\Ts Support\Logs\{0}", Category);
+      if (!Directory.Exists(strPath))
+        Directory.CreateDirectory(strPath);
+      strPath += String.Format(@"\{0}[{1}].log", Id, fileName);
       if (File.Exists(strPath))
         File.Delete(strPath);
     }

@@ -43,11 +43,13 @@ public class LoggingTests
         string dir = FindDelay.SetDataFeedLogPath(), id = Guid.NewGuid().ToString("N");
         var log = new FindDelay(dir);
         log.WriteNow("now " + id);
+        log.BeginWrite("unfinished " + id);
         log.BeginWrite("begin " + id);
         Thread.Sleep(ms);
         log.EndWrite("end " + id);
         string text = File.ReadAllText(dir + ".log");
         Assert.Contains("now " + id, text);
+        Assert.Contains("unfinished " + id, text);
         Assert.Equal(kept, text.Contains("begin " + id) && text.Contains("end " + id));
     }
 
@@ -139,6 +141,27 @@ public class LoggingTests
         Assert.Matches(@"^\[\d{4}/\d\d/\d\d \d\d:\d\d:\d\d\] kept$", lines[0]);
         Assert.EndsWith("] Func => text", lines[1]);
         Assert.EndsWith("] queued", lines[2]);
+    }
+
+    [Fact]
+    public void LogWriterMakesTheFolderOfEachCategory()
+    {
+        string id = "T" + Guid.NewGuid().ToString("N");
+        string logs = Path.Combine(Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)).FullName,
+            "Local", "Temp", "Ts Support", "Logs");
+        new LogWriter().Initialize("", id);                             // a writer before: the next ones are not the first
+        var other = new LogWriter();
+        other.Initialize(id, id);
+        other.LogText("two");
+        var named = new LogWriter();
+        named.Initialize(id, id, "f");
+        named.LogText("three");
+        string two = Path.Combine(logs, "TSSupplier", id), three = Path.Combine(logs, id);
+        string[] lines = { File.ReadAllText(Path.Combine(two, id + "[" + Proc + "(k)].log")), File.ReadAllText(Path.Combine(three, id + "[f].log")) };
+        Directory.Delete(two, true);
+        Directory.Delete(three, true);
+        Assert.EndsWith("] two\r\n", lines[0]);
+        Assert.EndsWith("] three\r\n", lines[1]);
     }
 
     [Theory]
