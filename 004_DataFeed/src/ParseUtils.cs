@@ -78,9 +78,10 @@ namespace DataFeed
         string[] _tmpSplit;
         _tmpSplit = _str.Split('.');
         // The fraction digits are right-padded to the precision length and scaled by the tick
-        // size, e.g. "12.5", 0.01, length 2 gives 12 + 50 * 0.01 = 12.5.
+        // size, e.g. "12.5", 0.01, length 2 gives 12 + 50 * 0.01 = 12.5; a negative price takes
+        // the fraction with its sign, e.g. "-12.5" gives -(12 + 0.5) = -12.5.
         if (_tmpSplit.Length > 1 & _isfromserver)
-          return Toint(_tmpSplit[0].ToString()) + Toint(_tmpSplit[1].ToString().PadRight(_tpplength, '0')) * _tpp;
+          return (_tmpSplit[0].StartsWith("-") ? -1 : 1) * (Toint(_tmpSplit[0].TrimStart('-')) + Toint(_tmpSplit[1].ToString().PadRight(_tpplength, '0')) * _tpp);
         else
           return Todouble(_str);
       }

@@ -116,6 +116,7 @@ public class UtilitiesTests
         Assert.Equal(new DateTime(2024, 1, 2, 13, 45, 30), Parse("Todatetime", "20240102134530"));
         Assert.Equal(0, Parse("Toint", "12x"));
         Assert.Equal(12.5, Parse("ExtractPrice", "12.1", 0.5, 1));
+        Assert.Equal(-12.5, Parse("ExtractPrice", "-12.1", 0.5, 1));
         Assert.Equal(12.1, Parse("ExtractPrice", "12.1", 0.5, 1, false));
         Assert.Equal("H24", Parse("yymm2xyy", "2403"));
         Assert.Equal("2412", Parse("xyy2yymm", "Z24"));
