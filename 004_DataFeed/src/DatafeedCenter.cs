@@ -528,8 +528,8 @@ namespace DataFeed
                 }
             }
             // The name is refreshed on every lookup by id. Key_Symbols_ was hashed with the old
-            // name, so later lookups by key may not find it.
-            if (symbol.Name != name) symbol.Name = name;
+            // name, so the entry is taken out and put back under the new one.
+            if (symbol.Name != name) { Key_Symbols_.Remove(symbol); symbol.Name = name; Key_Symbols_[symbol] = symbol; }
             return symbol;
         }
 
