@@ -110,8 +110,7 @@ namespace DataFeed
         return m_BegTime;
       DateTime dt = new DateTime(1, 1, 1, 1, 1, 1, 1);
       dt = DateTime.Now;
-      // The hh pattern is a 12-hour clock with no AM/PM marker, so 01:00 and 13:00 print alike.
-      string strMsg = dt.ToString("hh:mm:ss.fff ") + strText;
+      string strMsg = dt.ToString("HH:mm:ss.fff ") + strText;
       m_strTexts.Enqueue(strMsg);
       return dt;
     }
@@ -196,7 +195,7 @@ namespace DataFeed
         Directory.CreateDirectory(dir);
         m_strLogPath = dir;
       }
-      string strMsg = dt.ToString("hh:mm:ss.fff ") + strText;
+      string strMsg = dt.ToString("HH:mm:ss.fff ") + strText;
       m_strTexts.Enqueue(strMsg);
       if (m_TickTime == DateTime.MinValue)
         m_TickTime = TickTime;
