@@ -246,7 +246,7 @@ namespace HostExample
             if (job != "identity" && job != "properties")
                 Console.WriteLine(Pump(host.Closed, 15000) ? "Connection closed" : "Connection still open");
             sup.Unadvise();
-            // The plug-in's log thread never ends: leave the process explicitly.
+            // Leave the process explicitly, whatever threads of the plug-in still run.
             Environment.Exit(0);
             return 0;
         }
