@@ -114,15 +114,15 @@ namespace SvcGuide
             HeadCode = 'T';
             szExch = new char[32];
             szCmdy = new char[32];
-            // Only the string's characters are copied. The rest of the zeroed array stays zero and
-            // ends the code on reading.
+            // At most 31 of the string's characters are copied. The rest of the zeroed array stays
+            // zero and ends the code on reading.
             fixed (char* pc = szExch)
             {
-                Marshal.Copy(mcExch.ToCharArray(),0,new IntPtr(pc),mcExch.Length);
+                Marshal.Copy(mcExch.ToCharArray(),0,new IntPtr(pc),Math.Min(mcExch.Length, 31));
             }
             fixed (char* pc = szCmdy)
             {
-                Marshal.Copy(mcSymbol.ToCharArray(), 0, new IntPtr(pc), mcSymbol.Length);
+                Marshal.Copy(mcSymbol.ToCharArray(), 0, new IntPtr(pc), Math.Min(mcSymbol.Length, 31));
             }
             Basic = Quot.Basic;
             Deal = Quot.Deal;

@@ -1,5 +1,6 @@
 using System;
 using System.IO.Pipes;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using SvcGuide;
@@ -94,6 +95,20 @@ public class PipeServerTests
         {
             g.Stop();
         }
+    }
+
+    /// <summary>
+    /// A 32-character code fills the pipe record's 32-char field: 31 characters are kept, so the field stays ended.
+    /// </summary>
+    [Fact]
+    public void PipeRecordKeepsLongCodesInsideTheirFields()
+    {
+        string code = new string('X', 32);
+        var rec = (TQuotPipeData)typeof(TQuotPipeData).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance)[0]
+            .Invoke(new object[] { new MdcCSApi.Mdcs_Quotation(), code, code });
+        MdcCSApi.Mdcs_Quotation q = rec.ToMdcs_Quotation();
+        Assert.Equal(code.Substring(1), q.Exchange);
+        Assert.Equal(code.Substring(1), q.Commodity);
     }
 
     /// <summary>
