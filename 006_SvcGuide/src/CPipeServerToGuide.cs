@@ -423,7 +423,11 @@ namespace SvcGuide
                                 else    // 訂閱成功
                                 {
                                     Data.Proxy = proxy;
-                                    m_ProxySymbolList.insert(Pipe, strMcExch, strMcSymbol, Data);       // proxy變數是Call主機訂閱後才回傳
+                                    if (!m_ProxySymbolList.insert(Pipe, strMcExch, strMcSymbol, Data))  // proxy變數是Call主機訂閱後才回傳
+                                    {
+                                        m_Guide.UnSubscribe(proxy);     // 等待中Pipe已斷線或已退訂
+                                        return;
+                                    }
 
                                     string strRet = "訂閱成功";
                                     string strMsgRet = "S|" + strMcExch + "|" + strMcSymbol + "|S||$";
@@ -847,25 +851,25 @@ namespace SvcGuide
             /// <param name="strExch">市場</param>
             /// <param name="strSymbol">商品名</param>
             /// <param name="InData">實際訂閱回傳</param>
-            public void insert(NamedPipeServerStream Pipe, string strExch, string strSymbol, TProxyData InData)
+            /// <returns>false：訂閱等待中Pipe已斷線或已退訂此商品，不再加回</returns>
+            public bool insert(NamedPipeServerStream Pipe, string strExch, string strSymbol, TProxyData InData)
             {
                 string strKey = string.Format("{0}:{1}", strExch, strSymbol);
                 lock (this)
                 {
                     Dictionary<string, TProxyData> dProxy;
-                    if (!m_dProxySymbols.TryGetValue(Pipe, out dProxy))     // 不存在Pipe資訊
+                    if (!m_dProxySymbols.TryGetValue(Pipe, out dProxy) || !dProxy.ContainsKey(strKey))     // 不存在Pipe資訊或商品
                     {
-                        dProxy = new Dictionary<string, TProxyData>();
-                        dProxy.Add(strKey, new TProxyData(1));              // 初始newPipe資訊
-                        m_dProxySymbols.Add(Pipe, dProxy);                  // 在sproxysymbol插入
+                        return false;
                     }
 
                     dProxy[strKey] = InData;
+                    return true;
                 }
             }
 
             /// <summary>
-            /// 取得Pipe訂閱商品
+            /// 取得Pipe訂閱商品(複本，可在鎖外列舉)
             /// </summary>
             /// <param name="Pipe"></param>
             /// <returns></returns>

@@ -16,8 +16,15 @@ public class PipeServerTests
     class Guide : ConnectGuide
     {
         public string PipeName;
+        public int Hold;                        // ms each subscription waits before it is made
+        public SubscribeProxy Last;
         public Guide() : base(GuideData.Install(), "PipeTest", "1.0.0.0") { }
         protected override void onBeginPipeConnect(string pipeName) { PipeName = pipeName; }
+        public override SubscribeProxy Subscribe(string McExch, string McName, MdcCSApi.QuotationType TypeFlag, SubscribeProxy.ChangeEvent eventChange)
+        {
+            Thread.Sleep(Hold);
+            return Last = base.Subscribe(McExch, McName, TypeFlag, eventChange);
+        }
     }
 
     readonly StringBuilder got_ = new StringBuilder();
@@ -90,6 +97,34 @@ public class PipeServerTests
                 Send(c, "S|TAIFEX|TXFZ26_B1|0|");
                 WaitFor("S|TAIFEX|TXFZ26_B1|E|訂閱失敗，不支援此類別訂閱|$");
             }
+        }
+        finally
+        {
+            g.Stop();
+        }
+    }
+
+    /// <summary>
+    /// A client that leaves while its subscription is being made leaves no subscription behind.
+    /// </summary>
+    [Fact]
+    public void ClientLeavingWhileSubscribingLeavesNoSubscription()
+    {
+        Environment.SetEnvironmentVariable("MDC_DATA_FILE", GuideData.Repo("stubs/mdcapi/sample.txt"));
+        Guide g = new Guide { Hold = 1000 };
+        g.Params.Account = "pipetest";
+        g.Start(true, true);
+        try
+        {
+            using (NamedPipeClientStream c = new NamedPipeClientStream(".", g.PipeName, PipeDirection.InOut))
+            {
+                c.Connect(5000);
+                Send(c, "S|TAIFEX|TXFZ26|0|");
+                Thread.Sleep(300);
+            }
+            Thread.Sleep(2500);
+            Assert.NotNull(g.Last);
+            Assert.DoesNotContain(g.Last, g.Last.CommodityItem.Proxys);
         }
         finally
         {
