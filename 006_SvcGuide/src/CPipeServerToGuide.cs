@@ -879,7 +879,7 @@ namespace SvcGuide
                 {
                     Dictionary<string, TProxyData> dProxy;
                     m_dProxySymbols.TryGetValue(Pipe, out dProxy);
-                    return dProxy;
+                    return dProxy == null ? null : new Dictionary<string, TProxyData>(dProxy);
                 }
             }
 
