@@ -386,6 +386,7 @@ namespace SvcGuide
             }
             GC.KeepAlive(RecvWork); //以防被回收，但實際是addtag非counter，改為Keeplive
 
+            RecvWork.OnLog -= new CRecvWork.OnLogEvent(RecvWork_OnLog);    // 重新訂閱沿用同一RecvWork，不重複掛上
             RecvWork.OnLog += new CRecvWork.OnLogEvent(RecvWork_OnLog);
 
             // 訂閱
