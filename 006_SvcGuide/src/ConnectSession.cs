@@ -19,7 +19,7 @@ namespace SvcGuide
 
         LoginState loginState = LoginState.Finish;
         /// <summary>
-        /// Never reset in the shown code, so once stopWait sets it, any later wait returns at once.
+        /// Reset when a login wait starts, so a state that ended an earlier wait doesn't end this one.
         /// </summary>
         ManualResetEvent manuaLogin = new ManualResetEvent(false);
         internal ConnectSession(ConnectGuide guide, int id, string name, string[] mcExchs) :
@@ -93,6 +93,7 @@ namespace SvcGuide
                 // Set before the thread starts so a second Connected while a wait is running starts
                 // no second timeout thread.
                 loginState = LoginState.Logining;//防止連續不同時間點上來登入
+                manuaLogin.Reset();
                 // The wait runs on its own thread so OnConnectionState returns at once; if the
                 // event is not set within 20000 ms, a Disconnected state with a timeout text is
                 // raised from that thread.
