@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using Microsoft.Win32;
 using System.Windows.Forms;
@@ -363,11 +364,12 @@ namespace SvcGuide
 
         public void FromString(string txt)
         {
-            var cfgList = txt.Split(',');
+            // 只在後接欄位名稱與'='的逗號處分段，值中的','與'='(如密碼)保留
+            var cfgList = Regex.Split(txt, ",(?=(?:Account|Pws|Refresh|IsTWMinute|FindLimit|ArkIP|ArkAddress_Inter|TWConnect|INTERConnect|SerID|SerID_Inter|FilterRTdata|AfterIP|TWAfterConnect|SerID_After)=)");
 
             foreach (var key in cfgList)
             {
-                string[] keyValue = key.Split('=');
+                string[] keyValue = key.Split(new char[] { '=' }, 2);
                 if ((keyValue.Length == 2) && (!keyValue[1].Equals("")))
                 {
 

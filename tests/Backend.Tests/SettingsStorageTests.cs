@@ -65,6 +65,16 @@ public class SettingsStorageTests : IDisposable
     }
 
     [Fact]
+    public void AccountAndPasswordWithEqualsSignAndCommaRoundTrip()
+    {
+        ConnectionParams.SaveToStorage(new ConnectionParams { Account = "A=1,B", Pws = "p=w,d" }, Brok);
+
+        ConnectionParams q = ConnectionParams.LoadFromStorage(Brok);
+        Assert.Equal("A=1,B", q.Account);
+        Assert.Equal("p=w,d", q.Pws);
+    }
+
+    [Fact]
     public void FirstStartWritesPresets()
     {
         ConnectionParams p = ConnectionParams.LoadFromStorage(Brok);
