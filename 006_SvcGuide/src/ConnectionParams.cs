@@ -129,7 +129,7 @@ namespace SvcGuide
                 string content = connectionParams.ToString();
                 byte[] contentTemp;
 
-                contentTemp = Encoding.ASCII.GetBytes(content);
+                contentTemp = Encoding.UTF8.GetBytes(content);
 
                 lock (contentTemp)
                 {
@@ -188,7 +188,7 @@ namespace SvcGuide
                 if (File.Exists(ConnectionParams.SettingsFileName(brok)))
                 {
                     Byte[] encriptedData = File.ReadAllBytes(ConnectionParams.SettingsFileName(brok));
-					string decryptedData = Encoding.ASCII.GetString(APILib.Decrypt(encriptedData, Key(brok)));
+					string decryptedData = Encoding.UTF8.GetString(APILib.Decrypt(encriptedData, Key(brok)));
 
                     result = new ConnectionParams();
                     result.Preset(brok);
