@@ -234,12 +234,13 @@ namespace SvcGuide
 
             }
 
-            /// 如果讀不到 連線設定檔 (表示沒執行過
+            /// 如果讀不到 連線設定檔 (表示沒執行過；設定檔在卻讀不到時不覆寫)
             if (result == null)
             {
                 result = new ConnectionParams();
                 result.Preset(brok);
-                ConnectionParams.SaveToStorage(result, brok);
+                if (!File.Exists(SettingsFileName(brok)) && !File.Exists(SettingsOldFileName(brok)))
+                    ConnectionParams.SaveToStorage(result, brok);
             }
             //非預設登入，以註冊表登入資訊為主
             if (brok != EnBrokerage.EB_FENVIVIA)
