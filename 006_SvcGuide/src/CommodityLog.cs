@@ -63,16 +63,15 @@ namespace SvcGuide
                 }
                 else
                 {
-                    // The directory and the file name each call DateTime.Now separately. A call
-                    // made across midnight can therefore put the previous day's file name into the
-                    // next day's directory.
+                    // The file name takes its date from the directory's name, so a call made across
+                    // midnight keeps both on one day.
                     filePath = m_completePath + Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd");
                     // File.Exists on a directory path returns false, so CreateDirectory runs on
                     // every call in this branch. It is harmless when the directory is already
                     // there, because CreateDirectory does nothing in that case.
                     if (!File.Exists(filePath))
                         Directory.CreateDirectory(filePath);
-                    string LogPath = filePath + Path.DirectorySeparatorChar + strCommodity + "-Tick-DataFeed(" + current.ProcessName + ")-" + DateTime.Now.ToString("yyyyMMdd") + ".log";
+                    string LogPath = filePath + Path.DirectorySeparatorChar + strCommodity + "-Tick-DataFeed(" + current.ProcessName + ")-" + Path.GetFileName(filePath) + ".log";
                     // The existence check must run before the StreamWriter opens the file, because
                     // opening in append mode creates the file. Checked afterwards, the header
                     // would never be written. Two calls racing on a new file can both see it as
@@ -100,7 +99,7 @@ namespace SvcGuide
                 // This path ends in -err.log just like the default-date path. Records that failed
                 // to write and records with a default date can therefore share one file, and the
                 // header appears only if the default-date branch created it.
-                using (StreamWriter sw = new StreamWriter(filePath + Path.DirectorySeparatorChar + strCommodity + "-Tick-DataFeed(" + current.ProcessName + ")-" + DateTime.Now.ToString("yyyyMMdd") + "-err.log", true))
+                using (StreamWriter sw = new StreamWriter(filePath + Path.DirectorySeparatorChar + strCommodity + "-Tick-DataFeed(" + current.ProcessName + ")-" + Path.GetFileName(filePath) + "-err.log", true))
                 {
                     sw.WriteLine(strText + " Exception:" + ex.ToString());
                 }
@@ -144,7 +143,7 @@ namespace SvcGuide
                     // CreateDirectory is called on every write.
                     if (!File.Exists(filePath))
                         Directory.CreateDirectory(filePath);
-                    string LogPath = filePath + Path.DirectorySeparatorChar + strCommodity + "-Basic-DataFeed(" + current.ProcessName + ")-" + DateTime.Now.ToString("yyyyMMdd") + ".log";
+                    string LogPath = filePath + Path.DirectorySeparatorChar + strCommodity + "-Basic-DataFeed(" + current.ProcessName + ")-" + Path.GetFileName(filePath) + ".log";
                     if (!File.Exists(LogPath))
                         isFileExisted = false;
                     using (StreamWriter sw = new StreamWriter(LogPath, true))
@@ -162,7 +161,7 @@ namespace SvcGuide
                 filePath = m_completePath + Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd");
                 if (!File.Exists(filePath))
                     Directory.CreateDirectory(filePath);
-                using (StreamWriter sw = new StreamWriter(filePath + Path.DirectorySeparatorChar + strCommodity + "-Basic-DataFeed(" + current.ProcessName + ")-" + DateTime.Now.ToString("yyyyMMdd") + "-err.log", true))
+                using (StreamWriter sw = new StreamWriter(filePath + Path.DirectorySeparatorChar + strCommodity + "-Basic-DataFeed(" + current.ProcessName + ")-" + Path.GetFileName(filePath) + "-err.log", true))
                 {
                     sw.WriteLine(strText + " Exception:" + ex.ToString());
                 }
@@ -204,7 +203,7 @@ namespace SvcGuide
                     filePath = m_completePath + Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd");
                     if (!Directory.Exists(filePath))
                         Directory.CreateDirectory(filePath);
-                    string LogPath = filePath + Path.DirectorySeparatorChar + strCommodity + "-Depth-DataFeed(" + current.ProcessName + ")-" + DateTime.Now.ToString("yyyyMMdd") + ".log";
+                    string LogPath = filePath + Path.DirectorySeparatorChar + strCommodity + "-Depth-DataFeed(" + current.ProcessName + ")-" + Path.GetFileName(filePath) + ".log";
                     if (!File.Exists(LogPath))
                         isFileExisted = false;
                     using (StreamWriter sw = new StreamWriter(LogPath, true))
@@ -222,7 +221,7 @@ namespace SvcGuide
                 filePath = m_completePath + Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd");
                 if (!Directory.Exists(filePath))
                     Directory.CreateDirectory(filePath);
-                using (StreamWriter sw = new StreamWriter(filePath + Path.DirectorySeparatorChar + strCommodity + "-Depth-DataFeed(" + current.ProcessName + ")-" + DateTime.Now.ToString("yyyyMMdd") + "-err.log", true))
+                using (StreamWriter sw = new StreamWriter(filePath + Path.DirectorySeparatorChar + strCommodity + "-Depth-DataFeed(" + current.ProcessName + ")-" + Path.GetFileName(filePath) + "-err.log", true))
                 {
                     sw.WriteLine(strText + " Exception:" + ex.ToString());
                 }
@@ -267,7 +266,7 @@ namespace SvcGuide
                     filePath = m_completePath + Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd");
                     if (!Directory.Exists(filePath))
                         Directory.CreateDirectory(filePath);
-                    string LogPath = filePath + Path.DirectorySeparatorChar + strCommodity + "-Tick-DataFeed(" + current.ProcessName + ")-" + DateTime.Now.ToString("yyyyMMdd") + ".log";
+                    string LogPath = filePath + Path.DirectorySeparatorChar + strCommodity + "-Tick-DataFeed(" + current.ProcessName + ")-" + Path.GetFileName(filePath) + ".log";
                     if (!File.Exists(LogPath))
                         isFileExisted = false;
                     using (StreamWriter sw = new StreamWriter(LogPath, true))
@@ -285,7 +284,7 @@ namespace SvcGuide
                 filePath = m_completePath + Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd");
                 if (!Directory.Exists(filePath))
                     Directory.CreateDirectory(filePath);
-                using (StreamWriter sw = new StreamWriter(filePath + Path.DirectorySeparatorChar + strCommodity + "-Tick-DataFeed(" + current.ProcessName + ")-" + DateTime.Now.ToString("yyyyMMdd") + "-err.log", true))
+                using (StreamWriter sw = new StreamWriter(filePath + Path.DirectorySeparatorChar + strCommodity + "-Tick-DataFeed(" + current.ProcessName + ")-" + Path.GetFileName(filePath) + "-err.log", true))
                 {
                     sw.WriteLine(strText + " Exception:" + ex.ToString());
                 }
@@ -327,7 +326,7 @@ namespace SvcGuide
                     filePath = m_completePath + Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd");
                     if (!Directory.Exists(filePath))
                         Directory.CreateDirectory(filePath);
-                    string LogPath = filePath + Path.DirectorySeparatorChar + strCommodity + "-StatusLine-DataFeed(" + current.ProcessName + ")-" + DateTime.Now.ToString("yyyyMMdd") + ".log";
+                    string LogPath = filePath + Path.DirectorySeparatorChar + strCommodity + "-StatusLine-DataFeed(" + current.ProcessName + ")-" + Path.GetFileName(filePath) + ".log";
                     if (!File.Exists(LogPath))
                         isFileExisted = false;
                     using (StreamWriter sw = new StreamWriter(LogPath, true))
@@ -345,7 +344,7 @@ namespace SvcGuide
                 filePath = m_completePath + Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd");
                 if (!Directory.Exists(filePath))
                     Directory.CreateDirectory(filePath);
-                using (StreamWriter sw = new StreamWriter(filePath + Path.DirectorySeparatorChar + strCommodity + "-StatusLine-DataFeed(" + current.ProcessName + ")-" + DateTime.Now.ToString("yyyyMMdd") + "-err.log", true))
+                using (StreamWriter sw = new StreamWriter(filePath + Path.DirectorySeparatorChar + strCommodity + "-StatusLine-DataFeed(" + current.ProcessName + ")-" + Path.GetFileName(filePath) + "-err.log", true))
                 {
                     sw.WriteLine(strText + " Exception:" + ex.ToString());
                 }
@@ -367,7 +366,7 @@ namespace SvcGuide
                 filePath = m_completePath + Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd");
                 if (!File.Exists(filePath))
                     Directory.CreateDirectory(filePath);
-                string LogPath = filePath + Path.DirectorySeparatorChar + strCommodity + "-UnnormalTick-DataFeed(" + current.ProcessName + ")-" + DateTime.Now.ToString("yyyyMMdd") + ".log";
+                string LogPath = filePath + Path.DirectorySeparatorChar + strCommodity + "-UnnormalTick-DataFeed(" + current.ProcessName + ")-" + Path.GetFileName(filePath) + ".log";
                 if (!File.Exists(LogPath))
                     isFileExisted = false;
                 using (StreamWriter sw = new StreamWriter(LogPath, true))
@@ -384,7 +383,7 @@ namespace SvcGuide
                 filePath = m_completePath + Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd");
                 if (!File.Exists(filePath))
                     Directory.CreateDirectory(filePath);
-                using (StreamWriter sw = new StreamWriter(filePath + Path.DirectorySeparatorChar + strCommodity + "-UnnormalTick-DataFeed(" + current.ProcessName + ")-" + DateTime.Now.ToString("yyyyMMdd") + "-err.log", true))
+                using (StreamWriter sw = new StreamWriter(filePath + Path.DirectorySeparatorChar + strCommodity + "-UnnormalTick-DataFeed(" + current.ProcessName + ")-" + Path.GetFileName(filePath) + "-err.log", true))
                 {
                     sw.WriteLine(strText + " Exception:" + ex.ToString());
                 }
@@ -406,7 +405,7 @@ namespace SvcGuide
                 filePath = m_completePath + Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd");
                 if (!File.Exists(filePath))
                     Directory.CreateDirectory(filePath);
-                string LogPath = filePath + Path.DirectorySeparatorChar + strCommodity + "-UnnormalBar-DataFeed(" + current.ProcessName + ")-" + DateTime.Now.ToString("yyyyMMdd") + ".log";
+                string LogPath = filePath + Path.DirectorySeparatorChar + strCommodity + "-UnnormalBar-DataFeed(" + current.ProcessName + ")-" + Path.GetFileName(filePath) + ".log";
                 if (!File.Exists(LogPath))
                     isFileExisted = false;
                 using (StreamWriter sw = new StreamWriter(LogPath, true))
@@ -423,7 +422,7 @@ namespace SvcGuide
                 filePath = m_completePath + Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd");
                 if (!File.Exists(filePath))
                     Directory.CreateDirectory(filePath);
-                using (StreamWriter sw = new StreamWriter(filePath + Path.DirectorySeparatorChar + strCommodity + "-UnnormalBar-DataFeed(" + current.ProcessName + ")-" + DateTime.Now.ToString("yyyyMMdd") + "-err.log", true))
+                using (StreamWriter sw = new StreamWriter(filePath + Path.DirectorySeparatorChar + strCommodity + "-UnnormalBar-DataFeed(" + current.ProcessName + ")-" + Path.GetFileName(filePath) + "-err.log", true))
                 {
                     sw.WriteLine(strText + " Exception:" + ex.ToString());
                 }
