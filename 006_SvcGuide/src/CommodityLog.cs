@@ -32,8 +32,8 @@ namespace SvcGuide
             bool isFileExisted = true;
             string filePath = String.Empty;
             // This handle is used only for ProcessName in the file names. It is fetched on every
-            // call and never disposed here.
-            Process current = Process.GetCurrentProcess();
+            // call and disposed when the call ends.
+            using Process current = Process.GetCurrentProcess();
 
             try
             {
@@ -114,7 +114,7 @@ namespace SvcGuide
         {
             bool isFileExisted = true;
             string filePath = String.Empty;
-            Process current = Process.GetCurrentProcess();
+            using Process current = Process.GetCurrentProcess();
 
             try
             {
@@ -176,7 +176,7 @@ namespace SvcGuide
         {
             bool isFileExisted = true;
             string filePath = String.Empty;
-            Process current = Process.GetCurrentProcess();
+            using Process current = Process.GetCurrentProcess();
 
             try
             {
@@ -237,7 +237,7 @@ namespace SvcGuide
         {
             bool isFileExisted = true;
             string filePath = String.Empty;
-            Process current = Process.GetCurrentProcess();
+            using Process current = Process.GetCurrentProcess();
 
             try
             {
@@ -299,7 +299,7 @@ namespace SvcGuide
         {
             bool isFileExisted = true;
             string filePath = String.Empty;
-            Process current = Process.GetCurrentProcess();
+            using Process current = Process.GetCurrentProcess();
 
             try
             {
@@ -359,7 +359,7 @@ namespace SvcGuide
         {
             bool isFileExisted = true;
             string filePath = String.Empty;
-            Process current = Process.GetCurrentProcess();
+            using Process current = Process.GetCurrentProcess();
 
             try
             {
@@ -398,7 +398,7 @@ namespace SvcGuide
         {
             bool isFileExisted = true;
             string filePath = String.Empty;
-            Process current = Process.GetCurrentProcess();
+            using Process current = Process.GetCurrentProcess();
 
             try
             {
