@@ -26,10 +26,9 @@ namespace SvcGuide
             xMsgBox msgBox = null;
             if (msgBoxs.Count > 0 && msgBoxs.TryGetValue(sess, out msgBox))
             {
-                // The button text is changed only on a reused window; a new one keeps its own
-                // default whatever Button says.
-                if (Button != MessageBoxButtons.AbortRetryIgnore)
-                    msgBox.button_cancel.Text = "確定";
+                // The button text follows Button on every call, so a reused window goes back to
+                // its default for a default call.
+                msgBox.button_cancel.Text = Button != MessageBoxButtons.AbortRetryIgnore ? "確定" : "取消";
 
                 msgBox.ShowText(strMsg);
                 msgBox.Show();
@@ -39,6 +38,8 @@ namespace SvcGuide
                 // One window per session; later calls reuse it and replace the text.
                 msgBox = new xMsgBox();
                 msgBoxs.Add(sess, msgBox);
+                if (Button != MessageBoxButtons.AbortRetryIgnore)
+                    msgBox.button_cancel.Text = "確定";
 
                 msgBox.Text = string.Format("{0} [{1}]", m_strCaption, sess.McExchToString);
                 msgBox.ShowText(strMsg);
