@@ -52,8 +52,9 @@ namespace SvcGuide
         public int Show(string strMsg, 
             MessageBoxButtons Button = MessageBoxButtons.AbortRetryIgnore)
         {
-            // Each call makes a new window and keeps only the last, so earlier ones are never
-            // closed by Close().
+            // Each call makes a new window and keeps only the last, so the earlier one is
+            // closed first.
+            Close();
             m_msgBoxNoSession = new xMsgBox();
 
             m_msgBoxNoSession.Text = string.Format("{0} [{1}]", m_strCaption, "");
