@@ -248,7 +248,7 @@ namespace DataFeed
       string strPath, strPath1;
       bool isFileExists = true;
 
-      System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess();
+      using System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess();
 
       try
       {

@@ -27,8 +27,8 @@ namespace DataFeed
     {
       // Log path
       strPath = Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)).FullName;
-      Process prcs = Process.GetCurrentProcess();
-      string moduleName = Process.GetCurrentProcess().ProcessName + "(k)";
+      using Process prcs = Process.GetCurrentProcess();
+      string moduleName = prcs.ProcessName + "(k)";
       strPath += String.Format(@"\Local\Temp\Ts Support\Logs\TSSupplier\{0}", Category);
       if (!Directory.Exists(strPath))
         Directory.CreateDirectory(strPath);
