@@ -55,7 +55,8 @@ namespace alreNex
             showAnnounce();
         }
         /// <summary>
-        /// count must be at least the number of non-urgent items, since the array is sized by it.
+        /// count must be at least the number of non-urgent items, since the array is sized by it; the
+        /// array is then cut to the items kept.
         /// </summary>
         public void SetAnnounce(AnnounceCommonList list, int count)
         {
@@ -77,6 +78,7 @@ namespace alreNex
                 j++;
                 id++;
             }
+            Array.Resize(ref annList, id);
             todayNoShow_checkBox.Visible = true;
             showAnnounce();
         }
@@ -90,8 +92,8 @@ namespace alreNex
         }
 
         /// <summary>
-        /// Login items come first, then common items, in one array sized by count. Warning-version
-        /// logins and urgent commons are left out.
+        /// Login items come first, then common items, in one array sized by count and cut to the items
+        /// kept. Warning-version logins and urgent commons are left out.
         /// </summary>
         public void SetAnnounce(AnnounceLoginList list, int count)
         {
@@ -123,6 +125,7 @@ namespace alreNex
                 j++;
                 id++;
             }
+            Array.Resize(ref annList, id);
             showAnnounce();
         }
 

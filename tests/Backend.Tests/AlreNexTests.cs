@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using alreNex;
 using DataFeed;
+using MdcCSApi;
 using Microsoft.Win32;
 using SvcGuide;
 using Xunit;
@@ -140,6 +141,24 @@ public class AlreNexTests
         Assert.True(Pump(() => warn.Text.StartsWith("版本更新通知 (") && warn.Text.EndsWith("秒後自動更新)")));
         Assert.True(Pump(() => Announce("盤中公告 (1/1)") != null && Announce("收盤公告 (1/1)") != null));
     });
+
+    [Fact]
+    public void PagesAreTheItemsShownWhenCountIsTheTotal()
+    {
+        AnnounceCommon[] commons = { new AnnounceCommon { Title = "休市公告", Text = "明日休市" }, new AnnounceCommon { Title = "緊急公告", Text = "系統維護", IsUrgent = true } };
+        AnnounceLogin[] logins = { new AnnounceLogin { Title = "系統公告", Text = "歡迎" }, new AnnounceLogin { Title = "版本更新通知", Text = "請更新", IsWarningVersion = true } };
+        using (AnnounceForm form = new AnnounceForm())
+        {
+            form.Show();
+            form.SetAnnounce(new AnnounceCommonList { AnnounceCommons = commons.ToList() }, 2);
+            Assert.Equal("休市公告 (1/1)", form.Text);
+            form.SetAnnounce(new AnnounceLoginList { AnnounceLogins = logins.ToList(), AnnounceCommons = commons.ToList() }, 4);
+            Assert.Equal("系統公告 (1/2)", form.Text);
+            Click(form, "down_button");
+            Assert.Equal("休市公告 (2/2)", form.Text);
+            Assert.False(Ctl<Button>(form, "down_button").Visible);
+        }
+    }
 
     [Fact]
     public void MenuListsTheTitlesAndOpensTheOneClicked() => Run(() =>
