@@ -28,22 +28,28 @@ namespace alreNex
        
 
         /// <summary>
-        /// Runs on its own thread. The title is read once so the suffix does not pile up. It counts
-        /// sec down to 0 inclusive: a timeout of 3 shows 3, 2, 1, 0, then updates after about four
-        /// seconds.
+        /// Runs on its own thread; the title, the update and the close go to the form's thread. The
+        /// title is read once so the suffix does not pile up. It counts sec down to 0 inclusive: a
+        /// timeout of 3 shows 3, 2, 1, 0, then updates after about four seconds.
         /// </summary>
         private void onTimeOutToSelect()
         {
             string title = this.Text;
             while (sec >= 0)
             {           
-                this.Text = string.Format("{0} ({1}秒後自動更新)", title, sec);
+                this.BeginInvoke(new Action<string>(t => this.Text = t), string.Format("{0} ({1}秒後自動更新)", title, sec));
                 Thread.Sleep(1000);
                 sec--;
             }
-            if (DoUpdate != null)
-                DoUpdate();
-            this.Close();
+            this.BeginInvoke(new MethodInvoker(delegate
+            {
+                // A click that came first has already updated or declined and closed the form.
+                if (IsDisposed)
+                    return;
+                if (DoUpdate != null)
+                    DoUpdate();
+                this.Close();
+            }));
         }
 
         public void SetAnnounce(AnnounceLogin announce,int timeout)
@@ -58,6 +64,8 @@ namespace alreNex
             if(timeout >= 0)
             {
                 todayNoShow_checkBox.Visible = false;
+                // The countdown reaches the form through its handle, which Show would make too late.
+                CreateHandle();
                 thTimeOutToSelect = new Thread(onTimeOutToSelect);
                 thTimeOutToSelect.Start();
             }

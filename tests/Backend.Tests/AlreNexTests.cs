@@ -139,6 +139,11 @@ public class AlreNexTests
         Assert.False(Ctl<CheckBox>(Announce("緊急公告 (1/1)"), "todayNoShow_checkBox").Visible);
         ForceUpdateForm warn = Forms<ForceUpdateForm>()[0];
         Assert.True(Pump(() => warn.Text.StartsWith("版本更新通知 (") && warn.Text.EndsWith("秒後自動更新)")));
+        // The countdown sets the title on the form's own thread.
+        int setOn = 0;
+        warn.TextChanged += delegate { setOn = Thread.CurrentThread.ManagedThreadId; };
+        Assert.True(Pump(() => setOn != 0));
+        Assert.Equal(Thread.CurrentThread.ManagedThreadId, setOn);
         Assert.True(Pump(() => Announce("盤中公告 (1/1)") != null && Announce("收盤公告 (1/1)") != null));
     });
 
