@@ -67,6 +67,8 @@ namespace alreNex
                 // The countdown reaches the form through its handle, which Show would make too late.
                 CreateHandle();
                 thTimeOutToSelect = new Thread(onTimeOutToSelect);
+                // A countdown still running does not keep the program alive after it exits.
+                thTimeOutToSelect.IsBackground = true;
                 thTimeOutToSelect.Start();
             }
             else
