@@ -176,5 +176,8 @@ public partial class TelveToTests
         Symbol w = new Symbol(Center, 0, SymbolCategory.eSC_FUTURE, "RULES24", "RULES24");
         w.ImplSessions(Sessions.Week24h7d, "480");
         Assert.Equal(mon.AddDays(1).AddMinutes(-1), w.DockDateTime(Resolution.eR_DAY, MdcCSApi.DockMode.DM_TW, mon.AddHours(10)));
+        // No sessions on the symbol or its exchange: the day bar stays on its day.
+        Symbol n = new Symbol(Center, 0, SymbolCategory.eSC_FUTURE, "RULESN", "RULESN");
+        Assert.Equal(mon, n.DockDateTime(Resolution.eR_DAY, MdcCSApi.DockMode.DM_TW, mon.AddHours(10)));
     }
 }
